@@ -1,0 +1,13 @@
+using System;
+
+namespace MelveVo.Plugin.Payments.OpayoPayment.Services
+{
+    public class NoFoundOrderException : Exception 
+    {
+        public NoFoundOrderException() : base() { }
+
+        public NoFoundOrderException(string message) : base(message) { }
+
+        public NoFoundOrderException(string message, Exception err) : base(message, err) { }
+    }
+}
