@@ -25,6 +25,9 @@ public static class OpayoDefaults
 
     public static string UserAgent => "MelveVo-OpayoNop/" + decimal.One.ToString("0.0", CultureInfo.InvariantCulture);
 
+    public static string ConfigurationRoute => "Admin/OpayoPaymentSettings/Configure";
+    public static string PluginShortName => "Opayo";
+
     #endregion
 
     #region Sandbox credentials
@@ -65,6 +68,20 @@ public static class OpayoDefaults
 
     #endregion
 
+    #region Transaction request
+
+    public static string EcommerceEntryMethod => "Ecommerce";
+    public static string TransactionTypeGoodsAndServices => "GoodsAndServicePurchase";
+    public static string ChallengeWindowSize => "Large";
+    public static string DefaultBrowserIpAddress => "127.0.0.1";
+    public static string DefaultBrowserAcceptHeader => "text/html, application/json";
+    public static string DefaultBrowserUserAgent => "Mozilla/5.0";
+    public static string DefaultLanguage => "en-GB";
+    public static string DefaultScreenHeight => "768";
+    public static string DefaultScreenWidth => "1024";
+
+    #endregion
+
     #region Session lifetimes
 
     public static int ChallengeFreshSeconds => 25;
@@ -91,6 +108,7 @@ public static class OpayoDefaults
     public static string CardIdentifierKey => "cardIdentifier";
     public static string MerchantSessionKeyKey => "merchantSessionKey";
     public static string BrowserDataKey => "browserData";
+    public static string MarkerValue => "1";
 
     #endregion
 
@@ -125,6 +143,14 @@ public static class OpayoDefaults
 
     public static string RefundInProgressCacheKey => "MelveVo.Opayo.RefundInProgress.%s";
     public static string SessionKeyThrottleCacheKey => "MelveVo.Opayo.SessionKeys.%s";
+
+    #endregion
+
+    #region Resources
+
+    public static string ResourcePaymentMethodDescription => "MelveVo.Plugin.Payments.OpayoPayment.PaymentMethodDescription";
+    public static string ResourceCardDescription => "MelveVo.Plugin.Payments.OpayoPayment.CardDescription";
+    public static string ResourceTokenValidation => "MelveVo.Plugin.Payments.OpayoPayment.TokenValidation";
 
     #endregion
 

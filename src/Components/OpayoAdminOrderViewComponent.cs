@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Components
                 {
                     OrderId = order.Id,
                     CanRefresh = transactions.Any() && await _permissionService.AuthorizeAsync(Constants.Permissions.Refund),
-                    RefreshUrl = Url.Action(nameof(OpayoController.RefreshOrderDetailsBlock), Constants.PluginDescriptor.SystemName, new { area = AreaNames.ADMIN, id = order.Id }),
+                    RefreshUrl = Url.Action(nameof(Controllers.OpayoPaymentSettingsController.RefreshOrder), "OpayoPaymentSettings", new { area = AreaNames.ADMIN, id = order.Id }),
                     HideBlockAttributeName = HIDE_OPAYO_BLOCK_KEY,
                     HideBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, HIDE_OPAYO_BLOCK_KEY),
                 };
@@ -128,7 +128,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Components
                         }.Where(s => !string.IsNullOrWhiteSpace(s))),
                     });
                 }
-                return View($"{PluginLog.Folder}/OrderDetailsBlock", orderDetailsBlockModel);
+                return View($"{PluginLog.Folder}/Views/OrderDetailsBlock.cshtml", orderDetailsBlockModel);
             }
             catch (System.Exception e)
             {

@@ -99,7 +99,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
 
     private string GetViewPath(string viewName)
     {
-        return PluginLog.Folder + "/" + viewName + ".cshtml";
+        return PluginLog.Folder + "/Views/" + viewName + ".cshtml";
     }
 
     private async Task LogLicenceMessage()
@@ -200,7 +200,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
             model.Warnings.Add(
                 await T0("NotificationSandboxWarning"));
         
-        if (!_opayoPaymentManager.GetCredentials(settings, test: false).IsComplete)
+        if (!_opayoPaymentManager.GetCredentials(settings, isTest: false).IsComplete)
             model.Warnings.Add(
                 await T0("NotificationProductionCredentialsWarning"));
         

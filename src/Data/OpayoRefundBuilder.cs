@@ -10,16 +10,17 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             table
-                .WithColumn(nameof(OpayoRefund.OpayoTransactionKey)).AsInt32()
-                .WithColumn(nameof(OpayoRefund.OpayoTransactionId)).AsInt32()
-                .WithColumn(nameof(OpayoRefund.NewOpayoTransactionGUID)).AsString(40).NotNullable()
-                .WithColumn(nameof(OpayoRefund.OpayoRefundGUID)).AsString(64).Nullable()
-                .WithColumn(nameof(OpayoRefund.DateTime)).AsInt64()
+                .WithColumn(nameof(OpayoRefund.OrderId)).AsInt32()
+                .WithColumn(nameof(OpayoRefund.PaymentRowId)).AsInt32()
+                .WithColumn(nameof(OpayoRefund.VendorTxCode)).AsString(40).NotNullable()
+                .WithColumn(nameof(OpayoRefund.RefundTransactionId)).AsString(64).Nullable()
+                .WithColumn(nameof(OpayoRefund.AmountMinor)).AsInt64()
                 .WithColumn(nameof(OpayoRefund.CurrencyCode)).AsString(3).Nullable()
-                .WithColumn(nameof(OpayoRefund.RefundAmount)).AsDecimal(18, 4)
-                .WithColumn(nameof(OpayoRefund.RefundType)).AsInt32()
-                .WithColumn(nameof(OpayoRefund.StatusDetail)).AsString(10).Nullable()
-                .WithColumn(nameof(OpayoRefund.UserResponse)).AsString(500).Nullable();
+                .WithColumn(nameof(OpayoRefund.Amount)).AsDecimal(18, 4)
+                .WithColumn(nameof(OpayoRefund.StatusId)).AsInt32()
+                .WithColumn(nameof(OpayoRefund.StatusCode)).AsString(10).Nullable()
+                .WithColumn(nameof(OpayoRefund.StatusDetail)).AsString(500).Nullable()
+                .WithColumn(nameof(OpayoRefund.CreatedOnUtc)).AsDateTime2();
         }
     }
 }

@@ -26,29 +26,29 @@ public class SchemaMigration : Migration
             Create.Index("UX_ZENDATRA_Opayo_VendorTxCode").OnTable(Tx).OnColumn(nameof(OpayoTransaction.VendorTxCode)).Ascending().WithOptions().Unique();
 
         if (!Schema.Table(Tx).Index("UX_ZENDATRA_Opayo_CustomerGuid").Exists())
-            Create.Index("UX_ZENDATRA_Opayo_CustomerGuid").OnTable(Tx).OnColumn(nameof(OpayoTransaction.CustomerGuid)).Ascending().WithOptions().Unique();
+            Create.Index("UX_ZENDATRA_Opayo_CustomerGuid").OnTable(Tx).OnColumn(nameof(OpayoTransaction.CardIdentifier)).Ascending().WithOptions().Unique();
 
         if (!Schema.Table(Tx).Index("UX_ZENDATRA_Opayo_NextAttempt_Time").Exists())
-            Create.Index("UX_ZENDATRA_Opayo_NextAttempt_Time").OnTable(Tx).OnColumn(nameof(OpayoTransaction.NextRetryUtc)).Ascending().WithOptions().Unique();
+            Create.Index("UX_ZENDATRA_Opayo_NextAttempt_Time").OnTable(Tx).OnColumn(nameof(OpayoTransaction.NextCheckOnUtc)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(Tx).Index("IX_ZENDATRA_Opayo_OrderId").Exists())
             Create.Index("IX_ZENDATRA_Opayo_OrderId").OnTable(Tx).OnColumn(nameof(OpayoTransaction.OrderId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(Tx).Index("IX_ZENDATRA_Opayo_Status").Exists())
-            Create.Index("IX_ZENDATRA_Opayo_Status").OnTable(Tx).OnColumn(nameof(OpayoTransaction.Status)).Ascending().WithOptions().NonClustered();
+            Create.Index("IX_ZENDATRA_Opayo_Status").OnTable(Tx).OnColumn(nameof(OpayoTransaction.StatusId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(Tx).Index("IX_ZENDATRA_Opayo_VpsTxId").Exists())
-            Create.Index("IX_ZENDATRA_Opayo_VpsTxId").OnTable(Tx).OnColumn(nameof(OpayoTransaction.VpsTxId)).Ascending().WithOptions().NonClustered();
+            Create.Index("IX_ZENDATRA_Opayo_VpsTxId").OnTable(Tx).OnColumn(nameof(OpayoTransaction.TransactionId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(Tx).Index("IX_ZENDATRA_Opayo_LastQuery").Exists())
-            Create.Index("IX_ZENDATRA_Opayo_LastQuery").OnTable(Tx).OnColumn(nameof(OpayoTransaction.Status)).Ascending().OnColumn(nameof(OpayoTransaction.LastQueryUtc)).Ascending().WithOptions().NonClustered();
+            Create.Index("IX_ZENDATRA_Opayo_LastQuery").OnTable(Tx).OnColumn(nameof(OpayoTransaction.StatusId)).Ascending().OnColumn(nameof(OpayoTransaction.NextCheckOnUtc)).Ascending().WithOptions().NonClustered();
 
         // OpayoRefund indexes
         if (!Schema.Table(Rf).Index("IX_ZENDATRA_Opayo_Refund_OrderId").Exists())
             Create.Index("IX_ZENDATRA_Opayo_Refund_OrderId").OnTable(Rf).OnColumn(nameof(OpayoRefund.OrderId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(Rf).Index("IX_ZENDATRA_Opayo_Refund_TxId").Exists())
-            Create.Index("IX_ZENDATRA_Opayo_Refund_TxId").OnTable(Rf).OnColumn(nameof(OpayoRefund.TransactionId)).Ascending().WithOptions().NonClustered();
+            Create.Index("IX_ZENDATRA_Opayo_Refund_TxId").OnTable(Rf).OnColumn(nameof(OpayoRefund.PaymentRowId)).Ascending().WithOptions().NonClustered();
 
         // Unique constraint on OpayoRefund.VendorTxCode
         if (!Schema.Table(Rf).Index("UX_ZENDATRA_Opayo_Refund_VendorTxCode").Exists())

@@ -74,6 +74,13 @@ public partial interface IOpayoTransactionService
     Task<bool> TryClaimAsync(int rowId, OpayoTransactionStatus from, OpayoTransactionStatus to);
 
     /// <summary>
+    /// Gets the number of 3-D Secure notifications received for a transaction
+    /// </summary>
+    /// <param name="transactionId">Transaction row identifier</param>
+    /// <returns>1 once a challenge completion has come back for it, otherwise 0</returns>
+    Task<int> GetNotificationCountAsync(int transactionId);
+
+    /// <summary>
     /// Inserts a refund
     /// </summary>
     /// <param name="refund">Refund</param>

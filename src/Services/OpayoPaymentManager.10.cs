@@ -17,19 +17,19 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             if (row == null || row.OrderProcessed)
                 return;
 
-            if (!IsFinalStatus(row) && row.Status != OpayoTransactionStatus.Failed &&
+            if (!IsAuthorisedOrPaid(row) && row.Status != OpayoTransactionStatus.Failed &&
                 row.Status != OpayoTransactionStatus.Abandoned)
                 return;
 
             if (order == null)
-                order = await FindOrderForTransactionAsync(row);
+                order = await LoadOrderForTransactionAsync(row);
             if (order == null)
                 return;
 
             if (row.OrderId == 0)
                 row.OrderId = order.Id;
 
-            if (IsFinalStatus(row))
+            if (IsAuthorisedOrPaid(row))
             {
                 row.NextCheckOnUtc = null;
 
@@ -56,8 +56,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         order.CaptureTransactionResult = OpayoTextHelper.Cut(safeStatusLine, 400);
                     }
 
-                    await ApplyCouponCodesToOrderAsync(order, row);
-                    await _orderRepository.UpdateOrderAsync(order);
+                    await SaveCardCustomValueAsync(row, order);
+                    await _orderService.UpdateOrderAsync(order);
 
                     await SaveOrderNoteAsync(order,
                         OpayoTextHelper.TransactionNote(Resources.TransactionOrderMarkedProcessedMask, row), false);
@@ -93,21 +93,21 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             row.OrderProcessed = true;
             await _transactionService.UpdateTransactionAsync(row);
 
-            if (_settings.DebugLog)
-                await AddLogAsync(
+            if (_showDebug)
+                await InsertLogAsync(
                     $"Opayo order #{order.Id}, transaction {row.VendorTxCode} processed. DB status: {row.Status}, order payment status: {order.PaymentStatus}");
         }
 
-        private async Task<OpayoTransactionResponse> GetTransactionSafeAsync((OpayoTransaction Transaction, Order State) context)
+        private async Task<OpayoTransactionResponse> GetTransactionSafeAsync((OpayoTransaction Transaction, OpayoCredentials State) context)
         {
             try
             {
-                return await _api.GetTransactionAsync(context.State, context.Transaction.TransactionId);
+                return await _apiClient.GetTransactionAsync(context.State, context.Transaction.TransactionId);
             }
             catch (OpayoApiException ex)
             {
-                if (_settings.DebugLog)
-                    await AddLogAsync($"Unable to verify Opayo transaction {context.Transaction.VendorTxCode}: {ex.ToShortText()}");
+                if (_showDebug)
+                    await InsertLogAsync($"Unable to verify Opayo transaction {context.Transaction.VendorTxCode}: {ex.ToShortText()}");
                 return null;
             }
         }

@@ -25,8 +25,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             }
             catch (OpayoApiException ex)
             {
-                if (_logDebugInfo)
-                    await LogDebugAsync(string.Concat(global::a.bnc("", 61755), row.VendorTxCode, global::a.bnc("", 59529), ex.ToShortText()));
+                if (_showDebug)
+                    await InsertLogAsync(string.Concat(global::a.bnc("", 61755), row.VendorTxCode, global::a.bnc("", 59529), ex.ToShortText()));
 
                 return (false, ex.ToShortText());
             }
@@ -34,8 +34,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             if (response == null)
                 return (false, null);
 
-            await ProcessTransactionResponseAsync(row, response, true);
-            await SaveCardCustomValueAsync(row, order);
+            await ProcessResponseAsync(response, row, true);
+            await ProcessTransactionAsync(row, order);
 
             return (true, null);
         }
@@ -85,12 +85,12 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         {
             try
             {
-                await _transactionStore.InsertTransactionAsync(row);
+                await _transactionService.InsertTransactionAsync(row);
                 return true;
             }
             catch (Exception)
             {
-                if (await _transactionStore.GetTransactionByCardIdentifierAsync(row.CardIdentifier) != null)
+                if (await _transactionService.GetTransactionByCardIdentifierAsync(row.CardIdentifier) != null)
                     return false;
 
                 throw;

@@ -32,19 +32,19 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         /// Confirms that the saved credentials reach Opayo by requesting a merchant
         /// session key. Nothing is charged.
         /// </summary>
-        public virtual async Task<(bool Success, string Message)> TestConnectionAsync(OpayoCredentials credentials)
+        public virtual async Task<(bool success, string errorMessage)> TestConnectionAsync(OpayoCredentials credentials)
         {
             if (credentials == null || !credentials.IsComplete)
-                return (false, await LT("TestIncomplete"));
+                return (false, await GetLocalizedAsync("TestIncomplete"));
 
             try
             {
                 OpayoMerchantSessionKeyResponse response = await _apiClient.CreateMerchantSessionKeyAsync(credentials);
-                return (true, string.Format(await LT("TestOk"), credentials.Mode, response.Expiry));
+                return (true, string.Format(await GetLocalizedAsync("TestOk"), credentials.Mode, response.Expiry));
             }
             catch (OpayoApiException exc)
             {
-                return (false, string.Format(await LT("TestFailed"), credentials.Mode, exc.ToShortText()));
+                return (false, string.Format(await GetLocalizedAsync("TestFailed"), credentials.Mode, exc.ToShortText()));
             }
         }
 
@@ -83,11 +83,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             if (row == null || (string.IsNullOrWhiteSpace(row.CardType) && string.IsNullOrWhiteSpace(row.LastFourDigits)))
                 return null;
 
-            string cardType = string.IsNullOrWhiteSpace(row.CardType) ? await GetResourceAsync(nameof(PluginLog.TransactionList.CardUnknown)) : row.CardType.Trim();
+            string cardType = string.IsNullOrWhiteSpace(row.CardType) ? await GetLocalizedAsync(nameof(PluginLog.TransactionList.CardUnknown)) : row.CardType.Trim();
             if (string.IsNullOrWhiteSpace(row.LastFourDigits))
                 return cardType;
 
-            return string.Format(await GetResourceAsync("CardFormat"), cardType, row.LastFourDigits.Trim());
+            return string.Format(await GetLocalizedAsync("CardFormat"), cardType, row.LastFourDigits.Trim());
         }
 
         #endregion
@@ -96,7 +96,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 
         /// <summary>
         /// Charges the card now, for a transaction that was stored without authorising
-        /// it. <see cref="OpayoTransactionType.DEFERRED"/> leaves the payment to be
+        /// it. <see cref="OpayoTransactionType.Deferred"/> leaves the payment to be
         /// taken later from the order page, which is the case this handles.
         /// </summary>
         public virtual async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
@@ -110,11 +110,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 {
                     if (!orderLock.Entered)
                     {
-                        result.AddError(await LT(nameof(PluginLog.CaptureMessages.ActionInProgress)));
+                        result.AddError(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.ActionInProgress)));
                         return result;
                     }
 
-                    (OpayoPaymentContext context, string error) = await GetPaymentContext(order);
+                    (OpayoPaymentContext context, string error) = await GetOrderTransactionCredentialsAsync(order);
                     if (context == null)
                     {
                         result.AddError(error);
@@ -123,9 +123,9 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 
                     OpayoTransaction row = context.Transaction;
                     if (row.Status != OpayoTransactionStatus.Authorized ||
-                        !row.TransactionType.Equals(OpayoTransactionType.DEFERRED.ToString(), StringComparison.OrdinalIgnoreCase))
+                        !row.TransactionType.Equals(OpayoTransactionType.Deferred.ToString(), StringComparison.OrdinalIgnoreCase))
                     {
-                        result.AddError(await LT(nameof(PluginLog.CaptureMessages.NotDeferred)));
+                        result.AddError(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.NotDeferred)));
                         return result;
                     }
 
@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     {
                         //PAYMENT sends the full authorised amount.
                         OpayoInstructionResponse response = await _apiClient.CreateInstructionAsync(context.Credentials, row.TransactionId, OpayoApi.InstructionPayment, row.AmountMinor);
-                        await ApplyCaptureSettled(order, row, result, response?.Date);
+                        await CompleteCaptureAsync(result, row, order, response?.Date);
                     }
                     catch (OpayoApiException exc) when (exc.IsTransport || exc.HttpStatus == 403 && exc.Code == OpayoApi.ErrorForbidden)
                     {
@@ -143,30 +143,30 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         OpayoTransactionResponse actual = await TryGetActualAsync(context);
                         if (HasInstruction(actual, OpayoApi.InstructionPayment))
                         {
-                            await ApplyCaptureSettled(order, row, result, GetInstructionDate(actual, OpayoApi.InstructionPayment));
+                            await CompleteCaptureAsync(result, row, order, GetInstructionDate(actual, OpayoApi.InstructionPayment));
                             return result;
                         }
 
                         if (HasInstruction(actual, OpayoApi.InstructionRelease))
                         {
-                            result.AddError(await LT(nameof(PluginLog.CaptureMessages.NowAborted)));
+                            result.AddError(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.NowAborted)));
                             return result;
                         }
 
                         result.AddError(exc.IsTransport && actual == null
-                            ? string.Format(await LT(nameof(PluginLog.CaptureMessages.CaptureUnknown)), row.VendorTxCode)
-                            : string.Format(await LT(nameof(PluginLog.CaptureMessages.CaptureFailed)), exc.ToShortText()));
+                            ? string.Format(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.CaptureUnknown)), row.VendorTxCode)
+                            : string.Format(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.CaptureFailed)), exc.ToShortText()));
                     }
                     catch (OpayoApiException exc)
                     {
-                        result.AddError(string.Format(await LT(nameof(PluginLog.CaptureMessages.CaptureFailed)), exc.ToShortText()));
+                        result.AddError(string.Format(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.CaptureFailed)), exc.ToShortText()));
                     }
                 }
             }
             catch (Exception exc)
             {
-                if (_debugMode)
-                    await LogDebugAsync($"{PluginLog.Prefix} capture #{order.Id}: {exc}");
+                if (_showDebug)
+                    await InsertLogAsync($"{PluginLog.Prefix} capture #{order.Id}: {exc}");
                 result.AddError(exc.InnerException?.Message ?? exc.Message);
             }
 
@@ -183,11 +183,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             row.SettledOnUtc = ParseOpayoDate(date) ?? DateTime.UtcNow;
             row.ErrorMessage = null;
 
-            ClearCheckoutState(order);
+            ClearChallengeData(row);
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
-                Note = string.Format(await LT(nameof(PluginLog.CaptureMessages.CapturedNote)), row.VendorTxCode),
+                Note = string.Format(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.CapturedNote)), row.VendorTxCode),
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
             });
@@ -202,11 +202,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             row.VoidedOnUtc = DateTime.UtcNow;
             row.ErrorMessage = null;
 
-            ClearCheckoutState(order);
+            ClearChallengeData(row);
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
-                Note = string.Format(await LT(nameof(PluginLog.VoidMessages.VoidedNote)), row.VendorTxCode),
+                Note = string.Format(await GetLocalizedAsync(nameof(PluginLog.VoidMessages.VoidedNote)), row.VendorTxCode),
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
             });
@@ -227,11 +227,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 {
                     if (!orderLock.Entered)
                     {
-                        result.AddError(await LT(nameof(PluginLog.CaptureMessages.ActionInProgress)));
+                        result.AddError(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.ActionInProgress)));
                         return result;
                     }
 
-                    (OpayoPaymentContext context, string error) = await GetPaymentContext(order);
+                    (OpayoPaymentContext context, string error) = await GetOrderTransactionCredentialsAsync(order);
                     if (context == null)
                     {
                         result.AddError(error);
@@ -241,7 +241,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     OpayoTransaction row = context.Transaction;
                     if (row.Status != OpayoTransactionStatus.Authorized)
                     {
-                        result.AddError(await LT(row.Status == OpayoTransactionStatus.Paid
+                        result.AddError(await GetLocalizedAsync(row.Status == OpayoTransactionStatus.Paid
                             ? nameof(PluginLog.VoidMessages.AlreadyCaptured)
                             : nameof(PluginLog.VoidMessages.NotAuthorised)));
                         return result;
@@ -250,7 +250,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     try
                     {
                         await _apiClient.CreateInstructionAsync(context.Credentials, row.TransactionId, OpayoApi.InstructionRelease);
-                        await ApplyVoidSettled(order, row, result);
+                        await AbortTransactionAsync(result, row, order);
                     }
                     catch (OpayoApiException exc) when (exc.IsTransport || exc.HttpStatus == 403 && exc.Code == OpayoApi.ErrorInvalidPayload)
                     {
@@ -260,30 +260,30 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         OpayoTransactionResponse actual = await TryGetActualAsync(context);
                         if (HasInstruction(actual, OpayoApi.InstructionRelease))
                         {
-                            await ApplyVoidSettled(order, row, result);
+                            await AbortTransactionAsync(result, row, order);
                             return result;
                         }
 
                         if (HasInstruction(actual, OpayoApi.InstructionPayment))
                         {
-                            result.AddError(await LT(nameof(PluginLog.VoidMessages.AlreadyCaptured)));
+                            result.AddError(await GetLocalizedAsync(nameof(PluginLog.VoidMessages.AlreadyCaptured)));
                             return result;
                         }
 
                         result.AddError(exc.IsTransport && actual == null
-                            ? string.Format(await LT(nameof(PluginLog.VoidMessages.VoidUnknown)), row.VendorTxCode)
-                            : string.Format(await LT(nameof(PluginLog.VoidMessages.VoidFailed)), exc.ToShortText()));
+                            ? string.Format(await GetLocalizedAsync(nameof(PluginLog.VoidMessages.VoidUnknown)), row.VendorTxCode)
+                            : string.Format(await GetLocalizedAsync(nameof(PluginLog.VoidMessages.VoidFailed)), exc.ToShortText()));
                     }
                     catch (OpayoApiException exc)
                     {
-                        result.AddError(string.Format(await LT(nameof(PluginLog.VoidMessages.VoidFailed)), exc.ToShortText()));
+                        result.AddError(string.Format(await GetLocalizedAsync(nameof(PluginLog.VoidMessages.VoidFailed)), exc.ToShortText()));
                     }
                 }
             }
             catch (Exception exc)
             {
-                if (_debugMode)
-                    await LogDebugAsync($"{PluginLog.Prefix} void #{order.Id}: {exc}");
+                if (_showDebug)
+                    await InsertLogAsync($"{PluginLog.Prefix} void #{order.Id}: {exc}");
                 result.AddError(exc.InnerException?.Message ?? exc.Message);
             }
 
@@ -307,11 +307,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 {
                     if (!orderLock.Entered)
                     {
-                        result.AddError(await LT(nameof(PluginLog.CaptureMessages.ActionInProgress)));
+                        result.AddError(await GetLocalizedAsync(nameof(PluginLog.CaptureMessages.ActionInProgress)));
                         return result;
                     }
 
-                    (OpayoPaymentContext context, string error) = await GetPaymentContext(order);
+                    (OpayoPaymentContext context, string error) = await GetOrderTransactionCredentialsAsync(order);
                     if (context == null)
                     {
                         result.AddError(error);
@@ -321,7 +321,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     OpayoTransaction row = context.Transaction;
                     if (row.Status != OpayoTransactionStatus.Paid)
                     {
-                        result.AddError(await LT(row.Status == OpayoTransactionStatus.Authorized
+                        result.AddError(await GetLocalizedAsync(row.Status == OpayoTransactionStatus.Authorized
                             ? nameof(PluginLog.RefundMessages.NotCaptured)
                             : nameof(PluginLog.RefundMessages.NothingCaptured)));
                         return result;
@@ -330,7 +330,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     decimal amount = refundPaymentRequest.AmountToRefund;
                     if (amount <= 0m || amount > order.OrderTotal)
                     {
-                        result.AddError(string.Format(await LT(nameof(PluginLog.RefundMessages.InvalidAmount)),
+                        result.AddError(string.Format(await GetLocalizedAsync(nameof(PluginLog.RefundMessages.InvalidAmount)),
                             amount.ToString("0.00"), order.OrderTotal.ToString("0.00")));
                         return result;
                     }
@@ -353,19 +353,19 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         }
 
                         result.AddError(exc.IsTransport && actual == null
-                            ? string.Format(await LT(nameof(PluginLog.RefundMessages.RefundUnknown)), row.VendorTxCode)
-                            : string.Format(await LT(nameof(PluginLog.RefundMessages.RefundFailed)), exc.ToShortText()));
+                            ? string.Format(await GetLocalizedAsync(nameof(PluginLog.RefundMessages.RefundUnknown)), row.VendorTxCode)
+                            : string.Format(await GetLocalizedAsync(nameof(PluginLog.RefundMessages.RefundFailed)), exc.ToShortText()));
                     }
                     catch (OpayoApiException exc)
                     {
-                        result.AddError(string.Format(await LT(nameof(PluginLog.RefundMessages.RefundFailed)), exc.ToShortText()));
+                        result.AddError(string.Format(await GetLocalizedAsync(nameof(PluginLog.RefundMessages.RefundFailed)), exc.ToShortText()));
                     }
                 }
             }
             catch (Exception exc)
             {
-                if (_debugMode)
-                    await LogDebugAsync($"{PluginLog.Prefix} refund #{order.Id}: {exc}");
+                if (_showDebug)
+                    await InsertLogAsync($"{PluginLog.Prefix} refund #{order.Id}: {exc}");
                 result.AddError(exc.InnerException?.Message ?? exc.Message);
             }
 

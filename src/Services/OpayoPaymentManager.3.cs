@@ -24,37 +24,36 @@ public partial class OpayoPaymentManager
 
         var settings = await LoadSettingsAsync(processPaymentRequest.StoreId);
         if (!IsConfigured(settings))
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.NotConfigured"));
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.NotConfigured"));
 
         var credentials = GetCredentials(settings, settings.UseSandbox);
-        var customer = await customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
-        var address = customer == null ? null : await customerService.GetCustomerBillingAddressAsync(customer);
+        var customer = await _customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
+        var address = customer == null ? null : await _customerService.GetCustomerBillingAddressAsync(customer);
         var billingWarning = await GetBillingAddressWarningAsync(address);
         if (billingWarning != null)
             return OpayoProcessOutcome.Failed(billingWarning);
 
-        var existing = await transactionService.GetTransactionByCardIdentifierAsync(card.CardIdentifier);
+        var existing = await _transactionService.GetTransactionByCardIdentifierAsync(card.CardIdentifier);
         if (existing != null)
-            return OpayoProcessOutcome.Failed(await TransactionExistsMessageAsync(existing), existing);
+            return OpayoProcessOutcome.Failed(await GetExistingTransactionMessageAsync(existing), existing);
 
         var charge = await GetCheckoutChargeAsync(processPaymentRequest, settings);
         if (charge.AmountMinor <= 0)
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.NotConfigured"));
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.NotConfigured"));
 
-        var row = NewTransaction(settings, credentials, charge, card);
+        var row = CreateTransaction(settings, credentials, charge, card);
         row.StoreId = processPaymentRequest.StoreId;
         row.CustomerId = processPaymentRequest.CustomerId;
         row.OrderGuid = processPaymentRequest.OrderGuid;
         row.VendorTxCode = OpayoReference.ForCheckout(settings.VendorTxCodePrefix);
 
-        if (!await SaveNewTransactionAsync(row))
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.NotSaved"));
+        if (!await TryInsertTransactionAsync(row))
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.NotSaved"));
 
-        var notificationBase = await GetBaseUrlAsync(row.StoreId);
-        var request = await BuildApiRequestAsync(settings, row, card, customer, address, "/Plugins/Payments.OpayoPayment/ChallengeReturn" + notificationBase);
+        var request = await CreateTransactionRequestAsync(address, customer, card, row, null, settings);
         var outcome = await ProcessTransactionAsync(credentials, request, row);
-        if (debug)
-            await LogAsync($"Order preview, key {row.OrderGuid}, code {row.VendorTxCode}, total {FormatMinor(row.AmountMinor, row.Exponent, row.CurrencyCode)}, status {GetStatusText(row)}, outcome {outcome.Kind}");
+        if (_showDebug)
+            await InsertLogAsync($"Order preview, key {row.OrderGuid}, code {row.VendorTxCode}, total {FormatAmount(row.AmountMinor, row.Exponent, row.CurrencyCode)}, status {OpayoTextHelper.StatusText(row)}, outcome {outcome.Kind}");
         return outcome;
     }
 
@@ -69,56 +68,56 @@ public partial class OpayoPaymentManager
 
         using var orderLock = await OpayoOrderLock.LockAsync(order.OrderGuid, 30000);
         if (!orderLock.Entered)
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.SavingLocked"));
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.SavingLocked"));
 
-        order = await orderService.GetOrderByIdAsync(order.Id);
-        if (!IsPayableOrder(order))
-            return OpayoProcessOutcome.Failed(await LocalizeAsync("MelveVo.Opayo.Service.OrderNotPayable"));
+        order = await _orderService.GetOrderByIdAsync(order.Id);
+        if (!CanAcceptOrder(order))
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.OrderNotPayable"));
 
         var rows = await GetOrderTransactionsAsync(order);
-        var done = rows.FirstOrDefault(r => HasValidPayment(r) || r.Status == OpayoTransactionStatus.Completing);
+        var done = rows.FirstOrDefault(r => IsAuthorisedOrPaid(r) || r.Status == OpayoTransactionStatus.Completing);
         if (done != null)
         {
-            if (HasValidPayment(done))
+            if (IsAuthorisedOrPaid(done))
             {
-                await MarkWallAsync(done, order);
+                await ProcessTransactionAsync(done, order);
                 return new OpayoProcessOutcome { Kind = OpayoOutcomeKind.Success, Row = done };
             }
             return new OpayoProcessOutcome { Kind = OpayoOutcomeKind.Unknown, Row = done };
         }
 
-        var existing = await transactionService.GetTransactionByCardIdentifierAsync(card.CardIdentifier);
+        var existing = await _transactionService.GetTransactionByCardIdentifierAsync(card.CardIdentifier);
         if (existing != null)
-            return OpayoProcessOutcome.Failed(await TransactionExistsMessageAsync(existing), existing);
+            return OpayoProcessOutcome.Failed(await GetExistingTransactionMessageAsync(existing), existing);
 
         // A repeat pay-page click must not leave an old open 3-D attempt able to finish later.
         foreach (var pending in rows.Where(r => r.Status == OpayoTransactionStatus.ChallengePending))
         {
             pending.Status = OpayoTransactionStatus.Abandoned;
-            FinishState(pending);
+            ClearChallengeData(pending);
             pending.NextCheckOnUtc = null;
             pending.OrderProcessed = true;
-            await transactionService.UpdateTransactionAsync(pending);
+            await _transactionService.UpdateTransactionAsync(pending);
         }
 
         var settings = await LoadSettingsAsync(order.StoreId);
         if (!IsConfigured(settings))
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.NotConfigured"));
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.NotConfigured"));
 
         var credentials = GetCredentials(settings, settings.UseSandbox);
-        var address = await addressService.GetAddressByIdAsync(order.BillingAddressId);
+        var address = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         var billingWarning = await GetBillingAddressWarningAsync(address);
         if (billingWarning != null)
             return OpayoProcessOutcome.Failed(billingWarning);
 
         var charge = await GetOrderChargeAsync(order, settings);
         if (charge.AmountMinor <= 0)
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.NotConfigured"));
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.NotConfigured"));
 
         var orderNumber = string.IsNullOrWhiteSpace(order.CustomOrderNumber)
             ? order.Id.ToString(CultureInfo.InvariantCulture)
             : order.CustomOrderNumber;
-        var row = NewTransaction(settings, credentials, charge, card);
+        var row = CreateTransaction(settings, credentials, charge, card);
         row.StoreId = order.StoreId;
         row.OrderId = order.Id;
         row.CustomerId = order.CustomerId;
@@ -126,17 +125,16 @@ public partial class OpayoPaymentManager
         row.FromPayPage = true;
         row.VendorTxCode = OpayoReference.ForOrder(settings.VendorTxCodePrefix, orderNumber);
 
-        if (!await SaveNewTransactionAsync(row))
-            return OpayoProcessOutcome.Failed(await RequiredAsync("MelveVo.Opayo.Service.SavingLocked"));
+        if (!await TryInsertTransactionAsync(row))
+            return OpayoProcessOutcome.Failed(await GetLocalizedAsync("MelveVo.Opayo.Service.SavingLocked"));
 
-        var customer = await customerService.GetCustomerByIdAsync(order.CustomerId);
-        var notificationBase = await GetBaseUrlAsync(order.StoreId);
-        var request = await BuildApiRequestAsync(settings, row, card, customer, address, "/Plugins/Payments.OpayoPayment/PayOrderChallengeReturn/" + orderNumber + "?orderGuid=" + notificationBase);
+        var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
+        var request = await CreateTransactionRequestAsync(address, customer, card, row, null, settings);
         var outcome = await ProcessTransactionAsync(credentials, request, row);
         if (outcome.Kind == OpayoOutcomeKind.Unknown)
         {
             await SaveOrderNoteAsync(order,
-                $"Payment result unknown. Code: {row.VendorTxCode}, total: {FormatMinor(row.AmountMinor, row.Exponent, row.CurrencyCode)}, status: {GetStatusText(row)}, detail: {row.StatusDetail}.",
+                $"Payment result unknown. Code: {row.VendorTxCode}, total: {FormatAmount(row.AmountMinor, row.Exponent, row.CurrencyCode)}, status: {OpayoTextHelper.StatusText(row)}, detail: {row.StatusDetail}.",
                 false);
         }
         else if (outcome.Kind == OpayoOutcomeKind.Challenge)
@@ -145,10 +143,10 @@ public partial class OpayoPaymentManager
         }
         else
         {
-            await MarkWallAsync(row, order);
+            await ProcessTransactionAsync(row, order);
         }
-        if (debug)
-            await LogAsync($"Order preview, order {order.Id}, code {row.VendorTxCode}, total {FormatMinor(row.AmountMinor, row.Exponent, row.CurrencyCode)}, status {GetStatusText(row)}, outcome {outcome.Kind}");
+        if (_showDebug)
+            await InsertLogAsync($"Order preview, order {order.Id}, code {row.VendorTxCode}, total {FormatAmount(row.AmountMinor, row.Exponent, row.CurrencyCode)}, status {OpayoTextHelper.StatusText(row)}, outcome {outcome.Kind}");
         return outcome;
     }
 }

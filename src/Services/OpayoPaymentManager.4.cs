@@ -12,11 +12,6 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 {
     public partial class OpayoPaymentManager : IOpayoPaymentManager
     {
-        private readonly IOpayoApiClient _apiClient;
-        private readonly IOpayoTransactionService _transactionService;
-        private readonly ILogger _logger;
-        private readonly bool _debugLogging;
-
         /// <summary>
         /// Completes the 3-D Secure challenge. Returns the updated transaction.
         /// </summary>
@@ -40,11 +35,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             if (row == null || row.Status != OpayoTransactionStatus.ChallengePending)
                 return row;
 
-            var order = await ResolveOrderAsync(row);
+            var order = await LoadOrderForTransactionAsync(row);
             if (order == null || order.Deleted || order.OrderStatus == OrderStatus.Cancelled || order.PaymentStatus != PaymentStatus.Pending)
             {
                 row.Status = OpayoTransactionStatus.Abandoned;
-                ClearNextAction(row);
+                ClearChallengeData(row);
                 row.NextCheckOnUtc = null;
                 // Prevent recovery from re-processing this row.
                 row.OrderProcessed = true;
@@ -75,8 +70,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             try
             {
                 var response = await _apiClient.CompleteThreeDSChallengeAsync(credentials, row.TransactionId, cRes.Trim());
-                await ApplyResponseAsync(row, response, false);
-                await ProcessOrderAsync(row, order);
+                await ProcessResponseAsync(response, row, false);
+                await ProcessTransactionAsync(row, order);
                 return row;
             }
             catch (OpayoApiException ex) when (!ex.IsTransport)
@@ -89,10 +84,10 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     var current = await _apiClient.GetTransactionAsync(credentials, row.TransactionId);
                     if (current != null && !string.Equals(current.Status, "ERROR", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (_debugLogging)
-                            await LogDebugAsync($"Challenge completion for {row.VendorTxCode} returned {ex.ToShortText()}, but a read shows {current.Status} ({current.StatusCode}).");
-                        await ApplyResponseAsync(row, current, true);
-                        await ProcessOrderAsync(row, order);
+                        if (_showDebug)
+                            await InsertLogAsync($"Challenge completion for {row.VendorTxCode} returned {ex.ToShortText()}, but a read shows {current.Status} ({current.StatusCode}).");
+                        await ProcessResponseAsync(current, row, true);
+                        await ProcessTransactionAsync(row, order);
                         return row;
                     }
                 }
@@ -103,8 +98,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 
                 if (readExc != null)
                 {
-                    if (_debugLogging)
-                        await LogDebugAsync($"Challenge completion for {row.VendorTxCode} returned {ex.ToShortText()} and the recovery read failed with {readExc.ToShortText()}.");
+                    if (_showDebug)
+                        await InsertLogAsync($"Challenge completion for {row.VendorTxCode} returned {ex.ToShortText()} and the recovery read failed with {readExc.ToShortText()}.");
                     // A transport failure on the read leaves the outcome indeterminate for recovery.
                     readUnknown = readExc.IsTransport;
                 }
@@ -114,17 +109,17 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     row.Status = OpayoTransactionStatus.Failed;
                     row.StatusCode = ex.Code;
                     row.StatusDetail = ex.ToShortText();
-                    ClearNextAction(row);
+                    ClearChallengeData(row);
                     row.NextCheckOnUtc = null;
                     await _transactionService.UpdateTransactionAsync(row);
-                    await ProcessOrderAsync(row, order);
+                    await ProcessTransactionAsync(row, order);
                     return row;
                 }
             }
             catch (OpayoApiException ex)
             {
-                if (_debugLogging)
-                    await LogDebugAsync($"Challenge completion for {row.VendorTxCode} was indeterminate: {ex.ToShortText()}.");
+                if (_showDebug)
+                    await InsertLogAsync($"Challenge completion for {row.VendorTxCode} was indeterminate: {ex.ToShortText()}.");
             }
 
             // Indeterminate: Opayo may still hold the outcome.
@@ -137,15 +132,15 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     var current = await _apiClient.GetTransactionAsync(credentials, row.TransactionId);
                     if (current != null && !string.Equals(current.Status, "ERROR", StringComparison.OrdinalIgnoreCase))
                     {
-                        await ApplyResponseAsync(row, current, true);
-                        await ProcessOrderAsync(row, order);
+                        await ProcessResponseAsync(current, row, true);
+                        await ProcessTransactionAsync(row, order);
                         return row;
                     }
                 }
                 catch (OpayoApiException readEx)
                 {
-                    if (_debugLogging)
-                        await LogDebugAsync($"Post-challenge read for {row.VendorTxCode} attempt {attempt + 1} failed: {readEx.ToShortText()}.");
+                    if (_showDebug)
+                        await InsertLogAsync($"Post-challenge read for {row.VendorTxCode} attempt {attempt + 1} failed: {readEx.ToShortText()}.");
                 }
             }
 
@@ -160,7 +155,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         /// </summary>
         public virtual async Task<OpayoTransaction> RefreshAsync(OpayoTransaction row)
         {
-            if (row == null || string.IsNullOrWhiteSpace(row.TransactionId) || !IsPending(row))
+            if (row == null || string.IsNullOrWhiteSpace(row.TransactionId) || !IsAwaitingCompletion(row))
                 return row;
 
             using var orderLock = await OpayoOrderLock.LockAsync(row.OrderGuid, 30000);
@@ -168,10 +163,10 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 return row;
 
             var current = await _transactionService.GetTransactionByIdAsync(row.Id);
-            if (current == null || string.IsNullOrWhiteSpace(current.TransactionId) || !IsPending(current))
+            if (current == null || string.IsNullOrWhiteSpace(current.TransactionId) || !IsAwaitingCompletion(current))
                 return current ?? row;
 
-            await RefreshFromOpayoAsync(current, null);
+            await RefreshTransactionAsync(current, null);
             return current;
         }
 
@@ -188,7 +183,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 return;
             var current = await _transactionService.GetTransactionByIdAsync(row.Id);
             if (current != null)
-                await ProcessOrderAsync(current, null);
+                await ProcessTransactionAsync(current, null);
         }
 
         /// <summary>
@@ -214,10 +209,10 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     linked.Add(row);
                 }
 
-                var newest = rows.FirstOrDefault(r => IsSuccessful(r) || r.Status == OpayoTransactionStatus.ChallengePending || r.Status == OpayoTransactionStatus.Completing);
+                var newest = rows.FirstOrDefault(r => IsAuthorisedOrPaid(r) || r.Status == OpayoTransactionStatus.ChallengePending || r.Status == OpayoTransactionStatus.Completing);
                 if (newest != null && linked.Contains(newest))
                 {
-                    if (IsSuccessful(newest))
+                    if (IsAuthorisedOrPaid(newest))
                     {
                         // Adopt the authorising transaction only when the order's
                         // authorisation id matches it.
@@ -237,7 +232,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         await SaveOrderNoteAsync(order, OpayoTextHelper.TransactionNote("Opayo recovered transaction FAILURE for order", newest), false);
                     }
 
-                    var workingCurrency = await GetWorkingCurrencyAsync();
+                    var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
                     if (!string.Equals(newest.CurrencyCode, order.CustomerCurrencyCode?.Trim(), StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(newest.CurrencyCode, workingCurrency?.CurrencyCode?.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
@@ -248,11 +243,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 foreach (var row in linked)
                     await _transactionService.UpdateTransactionAsync(row);
 
-                if (newest != null && IsSuccessful(newest) && !newest.OrderProcessed)
+                if (newest != null && IsAuthorisedOrPaid(newest) && !newest.OrderProcessed)
                     await ProcessOrderAsync(newest);
 
-                if (_debugLogging)
-                    await LogDebugAsync($"Linked to order {order.Id} ({order.OrderGuid}): {linked.Count} Opayo transaction(s); newest {newest?.VendorTxCode} status {newest?.Status}.");
+                if (_showDebug)
+                    await InsertLogAsync($"Linked to order {order.Id} ({order.OrderGuid}): {linked.Count} Opayo transaction(s); newest {newest?.VendorTxCode} status {newest?.Status}.");
             }
             catch (Exception ex)
             {

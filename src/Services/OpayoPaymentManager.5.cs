@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.OpayoPayment.Domain;
+using MelveVo.Plugin.Payments.OpayoPayment.Domain.Api;
 using MelveVo.Plugin.Payments.OpayoPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
@@ -26,9 +27,9 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
             return new List<OpayoTransaction>();
         }
 
-        IList<OpayoTransaction> rows = await xg.GetTransactionsByOrderGuidAsync(order.OrderGuid);
+        IList<OpayoTransaction> rows = await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid);
         List<OpayoTransaction> all = rows.ToList();
-        foreach (OpayoTransaction row in await xg
+        foreach (OpayoTransaction row in await _transactionService
             .GetTransactionsByOrderIdAsync(order.Id))
         {
             if (all.All(r => r.Id != row.Id))
@@ -48,36 +49,36 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     {
         if (row is null)
         {
-            return await GetCustomerTextAsync("MelveVo.Payments.Opayo.Message.Processing");
+            return await GetLocalizedAsync("MelveVo.Payments.Opayo.Message.Processing");
         }
 
         if (row.Status == OpayoTransactionStatus.Abandoned ||
             row.Status == OpayoTransactionStatus.ChallengePending)
         {
-            return await GetCustomerTextAsync("MelveVo.Payments.Opayo.Message.Cancelled");
+            return await GetLocalizedAsync("MelveVo.Payments.Opayo.Message.Cancelled");
         }
 
         string opayoStatus = row.OpayoStatus ?? "";
-        if (string.Equals(opayoStatus, OpayoStatuses.Ok, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(opayoStatus, OpayoStatus.Ok, StringComparison.OrdinalIgnoreCase))
         {
-            return await GetCustomerTextAsync("MelveVo.Payments.Opayo.Message.Success");
+            return await GetLocalizedAsync("MelveVo.Payments.Opayo.Message.Success");
         }
 
-        if (string.Equals(opayoStatus, OpayoStatuses.Invalid,
+        if (string.Equals(opayoStatus, OpayoStatus.Invalid,
             StringComparison.OrdinalIgnoreCase))
         {
-            return await GetCustomerTextAsync(row.StatusCode == "5018"
+            return await GetLocalizedAsync(row.StatusCode == "5018"
                 ? "MelveVo.Payments.Opayo.Message.Cancelled"
                 : "MelveVo.Payments.Opayo.Message.Declined");
         }
 
-        if (string.Equals(opayoStatus, OpayoStatuses.Notauthed,
+        if (string.Equals(opayoStatus, OpayoStatus.NotAuthed,
             StringComparison.OrdinalIgnoreCase))
         {
-            return await GetCustomerTextAsync("MelveVo.Payments.Opayo.Message.Cancelled");
+            return await GetLocalizedAsync("MelveVo.Payments.Opayo.Message.Cancelled");
         }
 
-        return await GetErrorTextAsync(OpayoTextHelper.MapError(0, row.StatusCode, null,
+        return await GetErrorMessageAsync(OpayoTextHelper.MapError(0, row.StatusCode, null,
             row.StatusCode, row.StatusDetail));
     }
 
@@ -87,13 +88,13 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     public virtual async Task<bool> CanRePostAsync(Order order)
     {
         return !(await GetOrderTransactionsAsync(order)).Any(r =>
-            IsCaptured(r) || r.Status == OpayoTransactionStatus.Completing);
+            IsAuthorisedOrPaid(r) || r.Status == OpayoTransactionStatus.Completing);
     }
 
     /// <summary>
     /// <inheritdoc cref="IOpayoPaymentManager.RefreshOrderAsync(Order)"/>
     /// </summary>
-    public virtual async Task<(bool success, IList<string> messages)> RefreshOrderAsync(
+    public virtual async Task<(bool changed, IList<string> messages)> RefreshOrderAsync(
         Order order)
     {
         ArgumentNullException.ThrowIfNull(order, nameof(order));
@@ -102,7 +103,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         IList<OpayoTransaction> rows = await GetOrderTransactionsAsync(order);
         if (!rows.Any())
         {
-            messages.Add(await T("MelveVo.Payments.Opayo.RefreshNoTransactions"));
+            messages.Add(await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshNoTransactions"));
 
             return (true, messages);
         }
@@ -111,7 +112,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         bool checkedAny = false;
         foreach (OpayoTransaction row in rows.Where(r =>
             !string.IsNullOrWhiteSpace(r.TransactionId) &&
-            IsTransactionUnresolved(r)).Take(10))
+            IsAwaitingCompletion(r)).Take(10))
         {
             checkedAny = true;
             using OpayoOrderLock.Handle orderLock =
@@ -120,15 +121,15 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
             {
                 success = false;
                 messages.Add(string.Format(
-                    await T("MelveVo.Payments.Opayo.RefreshError"),
+                    await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshError"),
                     row.VendorTxCode + ": " +
-                    await T("MelveVo.Payments.Opayo.RefreshBusy")));
+                    await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshBusy")));
 
                 continue;
             }
 
-            OpayoTransaction current = await xg.GetTransactionByIdAsync(row.Id);
-            if (current == null || !IsTransactionUnresolved(current))
+            OpayoTransaction current = await _transactionService.GetTransactionByIdAsync(row.Id);
+            if (current == null || !IsAwaitingCompletion(current))
             {
                 continue;
             }
@@ -138,13 +139,13 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
             {
                 success = false;
                 messages.Add(string.Format(
-                    await T("MelveVo.Payments.Opayo.RefreshError"),
+                    await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshError"),
                     current.VendorTxCode + ": " + error));
 
                 continue;
             }
 
-            string status = await T("MelveVo.Payments.Opayo.RefreshStatus." +
+            string status = await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshStatus." +
                 current.Status.ToString());
             messages.Add(current.VendorTxCode + ": " + status + (found
                 ? ""
@@ -152,7 +153,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         }
 
         foreach (OpayoTransaction row in rows.Where(r =>
-            IsCaptured(r) && !r.OrderProcessed))
+            IsAuthorisedOrPaid(r) && !r.OrderProcessed))
         {
             checkedAny = true;
             await ProcessOrderAsync(row);
@@ -160,11 +161,11 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
 
         if (!checkedAny)
         {
-            messages.Add(await T("MelveVo.Payments.Opayo.RefreshNoPending"));
+            messages.Add(await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshNoPending"));
         }
         else if (success)
         {
-            messages.Insert(0, await T("MelveVo.Payments.Opayo.RefreshCompleted"));
+            messages.Insert(0, await GetLocalizedAsync("MelveVo.Payments.Opayo.RefreshCompleted"));
         }
 
         return (success, messages);

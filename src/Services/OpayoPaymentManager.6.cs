@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 
                                 if (resolved || outcome != null)
                                 {
-                                    if (HoldForConfirmation(transaction))
+                                    if (IsAwaitingCompletion(transaction))
                                     {
                                         transaction.NextCheckOnUtc = now.AddMinutes(5);
                                         await _transactionService.UpdateTransactionAsync(transaction);
@@ -79,11 +79,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                                 if (made < now.AddMinutes(-OpayoDefaults.ChallengeAbandonMinutes))
                                 {
                                     transaction.Status = OpayoTransactionStatus.Abandoned;
-                                    CopyFragmentToRecord(transaction);
+                                    ClearChallengeData(transaction);
                                     transaction.NextCheckOnUtc = null;
                                     await _transactionService.UpdateTransactionAsync(transaction);
 
-                                    await SetOrderStatusAsync(transaction, null);
+                                    await ProcessTransactionAsync(transaction, null);
                                     continue;
                                 }
 
@@ -99,8 +99,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                             // The provider contradicts our local state and we can't tell which
                             // completed. Surface loudly rather than guess.
                             await _logger.WarningAsync($"Opayo: transaction {transaction.VendorTxCode} for " +
-                                $"{FormatMoney(transaction.AmountMinor, transaction.Exponent, transaction.CurrencyCode)} " +
-                                $"on store {transaction.StoreId}, last known {LastKnownDetail(transaction)}; status UNKNOWN, created " +
+                                $"{FormatAmount(transaction.AmountMinor, transaction.Exponent, transaction.CurrencyCode)} " +
+                                $"on store {transaction.StoreId}, last known {OpayoTextHelper.StatusText(transaction)}; status UNKNOWN, created " +
                                 $"{transaction.CreatedOnUtc:yyyy-MM-dd HH:mm:ss} UTC. Needs operator reconciliation.",
                                 null, null);
 
@@ -109,9 +109,9 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                             continue;
                         }
 
-                        if (IsLinkable(transaction))
+                        if (IsAuthorisedOrPaid(transaction))
                         {
-                            var order = await GetOrderAsync(transaction);
+                            var order = await LoadOrderForTransactionAsync(transaction);
                             if (order != null)
                             {
                                 transaction.NextCheckOnUtc = null;
@@ -136,8 +136,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                             }
 
                             await _logger.WarningAsync($"Opayo: transaction {transaction.VendorTxCode} for " +
-                                $"{FormatMoney(transaction.AmountMinor, transaction.Exponent, transaction.CurrencyCode)} " +
-                                $"on store {transaction.StoreId}, last known {LastKnownDetail(transaction)}; no order linked to TxId " +
+                                $"{FormatAmount(transaction.AmountMinor, transaction.Exponent, transaction.CurrencyCode)} " +
+                                $"on store {transaction.StoreId}, last known {OpayoTextHelper.StatusText(transaction)}; no order linked to TxId " +
                                 $"{transaction.TransactionId}. Needs operator action.",
                                 null, null);
                         }
@@ -150,8 +150,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 {
                     await _logger.ErrorAsync($"Opayo: reconciler failed on {due.VendorTxCode} (order {due.OrderId}): {exc.Message}", exc, null);
 
-                    if (_verbose)
-                        await LogInfoAsync($"Opayo: reconciler failed on {due.VendorTxCode} - {exc}");
+                    if (_showDebug)
+                        await InsertLogAsync($"Opayo: reconciler failed on {due.VendorTxCode} - {exc}");
 
                     try
                     {
@@ -171,8 +171,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 }
             }
 
-            if (_verbose && rows.Any())
-                await LogInfoAsync($"Opayo: reconciled {rows.Count} transaction check(s).");
+            if (_showDebug && rows.Any())
+                await InsertLogAsync($"Opayo: reconciled {rows.Count} transaction check(s).");
         }
 
         #endregion

@@ -67,9 +67,9 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     {
                         // Stale - abandon rather than poll forever.
                         row.Status = OpayoTransactionStatus.Abandoned;
-                        ClearNotify(row);
+                        ClearChallengeData(row);
                         row.NextCheckOnUtc = null;
-                        var abandonMessage = await LocalizeAsync(LocalResourceKeys.StaleChallenge);
+                        var abandonMessage = await GetLocalizedAsync(LocalResourceKeys.StaleChallenge);
                         outcome = OpayoProcessOutcome.Failed(abandonMessage, row);
                     }
                     else
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         };
                     }
                 }
-                else if (OpayoPaymentManager.IsChallengeStatus(response.AcsUrl) && !string.IsNullOrWhiteSpace(response.CReq))
+                else if (OpayoPaymentManager.IsLinkSafe(response.AcsUrl) && !string.IsNullOrWhiteSpace(response.CReq))
                 {
                     // Issue challenge params.
                     row.Status = OpayoTransactionStatus.ChallengePending;
@@ -101,21 +101,21 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 {
                     row.Status = OpayoTransactionStatus.Failed;
                     row.StatusDetail = OpayoTextHelper.Cut("Challenge data missing. " + row.StatusDetail, 500);
-                    OpayoPaymentManager.ClearNotify(row);
+                    OpayoPaymentManager.ClearChallengeData(row);
                     row.NextCheckOnUtc = null;
                     await _logger.ErrorAsync($"{OpayoDefaults.PluginShortName}: challenge without ACSURL/CReq (VendorTxCode {row.VendorTxCode}); failed for safety.");
-                    var challengeMessage = await LocalizeAsync(LocalResourceKeys.PaymentFailed);
+                    var challengeMessage = await GetLocalizedAsync(LocalResourceKeys.PaymentFailed);
                     outcome = OpayoProcessOutcome.Failed(challengeMessage, row);
                 }
             }
             else if (string.Equals(status, OpayoStatus.Ok, StringComparison.OrdinalIgnoreCase))
             {
-                bool isDeferred = string.Equals(row.TransactionType, OpayoTransactionType.Deferred, StringComparison.OrdinalIgnoreCase);
-                row.Status = isDeferred ? OpayoTransactionStatus.Authorised : OpayoTransactionStatus.Charged;
+                bool isDeferred = string.Equals(row.TransactionType, OpayoTransactionType.Deferred.ToString(), StringComparison.OrdinalIgnoreCase);
+                row.Status = isDeferred ? OpayoTransactionStatus.Authorized : OpayoTransactionStatus.Paid;
                 if (!isDeferred)
                     row.ReleasedAmountMinor = row.AmountMinor;
 
-                OpayoPaymentManager.ClearNotify(row);
+                OpayoPaymentManager.ClearChallengeData(row);
                 row.NextCheckOnUtc = row.OrderId == 0 ? now.AddMinutes(OpayoDefaults.OrphanPaymentMinutes) : null;
 
                 outcome = new OpayoProcessOutcome
@@ -127,21 +127,21 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             else
             {
                 row.Status = OpayoTransactionStatus.Failed;
-                OpayoPaymentManager.ClearNotify(row);
+                OpayoPaymentManager.ClearChallengeData(row);
                 row.NextCheckOnUtc = null;
                 string message;
 
                 if (string.Equals(status, OpayoStatus.Rejected, StringComparison.OrdinalIgnoreCase))
                 {
-                    message = await LocalizeAsync(LocalResourceKeys.Rejected);
+                    message = await GetLocalizedAsync(LocalResourceKeys.Rejected);
                 }
                 else if (string.Equals(status, OpayoStatus.Malformed, StringComparison.OrdinalIgnoreCase))
                 {
-                    message = await LocalizeAsync(row.StatusCode == "4026" ? LocalResourceKeys.StaleChallenge : LocalResourceKeys.Malformed);
+                    message = await GetLocalizedAsync(row.StatusCode == "4026" ? LocalResourceKeys.StaleChallenge : LocalResourceKeys.Malformed);
                 }
                 else
                 {
-                    message = await LocalizeErrorAsync(OpayoTextHelper.MapError(response.HttpStatus, null, null, response.StatusCode, response.StatusDetail));
+                    message = await GetErrorMessageAsync(OpayoTextHelper.MapError(response.HttpStatus, null, null, response.StatusCode, response.StatusDetail));
                 }
 
                 outcome = OpayoProcessOutcome.Failed(message, row);
@@ -149,8 +149,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 
             await _transactionService.UpdateTransactionAsync(row);
 
-            if (_showDebugInfo)
-                await Log($"{OpayoDefaults.PluginShortName}: result for {row.VendorTxCode} ({row.TransactionId}) fromQuery={fromQuery}: {status} {row.StatusCode} {row.StatusDetail} -> {row.Status} -> outcome {outcome.Kind}");
+            if (_showDebug)
+                await InsertLogAsync($"{OpayoDefaults.PluginShortName}: result for {row.VendorTxCode} ({row.TransactionId}) fromQuery={fromQuery}: {status} {row.StatusCode} {row.StatusDetail} -> {row.Status} -> outcome {outcome.Kind}");
 
             return outcome;
         }
@@ -177,8 +177,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 }
             }
 
-            if (_taxSettings.RoundPricesDuringCalculation)
-                amount = await _priceValueRounding.RoundPriceAsync(amount, charge);
+            if (_shoppingCartSettings.RoundPricesDuringCalculation)
+                amount = await _priceCalculationService.RoundPriceAsync(amount, charge);
 
             string currencyCode = OpayoCurrencyHelper.Normalize(charge.CurrencyCode);
             int exponent = OpayoCurrencyHelper.GetExponent(currencyCode);

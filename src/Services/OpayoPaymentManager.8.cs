@@ -33,12 +33,12 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 		/// </summary>
 		private async Task<OpayoTransactionRequest> CreateTransactionRequestAsync(Nop.Core.Domain.Common.Address address, Nop.Core.Domain.Customers.Customer customer, OpayoCardData card, OpayoTransaction row, string description, OpayoPaymentSettings settings)
 		{
-			var country = address != null ? await countryService.GetCountryByAddressAsync(address) : null;
+			var country = address != null ? await _countryService.GetCountryByAddressAsync(address) : null;
 			var countryCode = country?.TwoLetterIsoCode?.Trim().ToUpperInvariant();
 			string stateCode = null;
 			if (countryCode == "US")
 			{
-				var state = await stateProvinceService.GetStateProvinceByAddressAsync(address);
+				var state = await _stateProvinceService.GetStateProvinceByAddressAsync(address);
 				var stateAbbreviation = state?.Abbreviation?.Trim().ToUpperInvariant();
 				if (!string.IsNullOrWhiteSpace(stateAbbreviation) && stateAbbreviation.Length == 2)
 					stateCode = stateAbbreviation;
@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 				!string.IsNullOrWhiteSpace(address?.PhoneNumber) ? address.PhoneNumber : customer?.Phone);
 
 			var browserData = OpayoBrowserDataHelper.Parse(card.BrowserDataJson, GetRequestHeader("Payment.MelveVo.OpayoPayment.ThreeDSecureBrowserMissing"));
-			var ipAddress = OpayoTextHelper.Cut(webHelper.GetCurrentIpAddress()?.Trim(), 39);
+			var ipAddress = OpayoTextHelper.Cut(_webHelper.GetCurrentIpAddress()?.Trim(), 39);
 
 			var billingAddress = new OpayoBillingAddress
 			{
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 				BillingAddress = billingAddress,
 				StrongCustomerAuthentication = new OpayoStrongCustomerAuthentication
 				{
-					NotificationUrl = GetNotificationUrl(row),
+					NotificationUrl = BuildNotificationUrl(row),
 					BrowserIp = string.IsNullOrEmpty(ipAddress) ? OpayoDefaults.DefaultBrowserIpAddress : ipAddress,
 					BrowserAcceptHeader = OpayoTextHelper.Cut(GetRequestHeader("Payment.MelveVo.OpayoPayment.ThreeDSecureAcceptHeaderMissing"), 2048) ?? OpayoDefaults.DefaultBrowserAcceptHeader,
 					BrowserJavascriptEnabled = true,
@@ -117,23 +117,23 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 		/// <summary>
 		/// Loads the Opayo transaction linked to a nop order and resolves settings plus API credentials.
 		/// </summary>
-		private async Task<(OpayoTransactionCredentials Data, string Error)> GetOrderTransactionCredentialsAsync(Nop.Core.Domain.Orders.Order order)
+		private async Task<(OpayoPaymentContext Data, string Error)> GetOrderTransactionCredentialsAsync(Nop.Core.Domain.Orders.Order order)
 		{
 			var rows = await GetOrderTransactionsAsync(order);
-			var row = rows.FirstOrDefault(IsPaymentTransaction);
+			var row = rows.FirstOrDefault(IsAuthorisedOrPaid);
 
 			if (row == null || string.IsNullOrWhiteSpace(row.TransactionId))
-				return (null, await GetResourceAsync("Payment.MelveVo.OpayoPayment.Messages.TransactionNotFound"));
+				return (null, await GetLocalizedAsync("Payment.MelveVo.OpayoPayment.Messages.TransactionNotFound"));
 
 			var settings = await LoadSettingsAsync(row.StoreId);
 			var credentials = GetCredentials(settings, row.IsTest);
 
 			if (!credentials.IsComplete)
-				return (null, string.Format(await GetResourceAsync("Payment.MelveVo.OpayoPayment.Payment.CredentialsMissingAdminRefund"), GetEnvironmentText(row)));
+				return (null, string.Format(await GetLocalizedAsync("Payment.MelveVo.OpayoPayment.Payment.CredentialsMissingAdminRefund"), GetModeLabel(row)));
 
-			return (new OpayoTransactionCredentials
+			return (new OpayoPaymentContext
 			{
-				Row = row,
+				Transaction = row,
 				Credentials = credentials
 			}, null);
 		}
@@ -143,10 +143,10 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 		/// </summary>
 		private async Task<Nop.Core.Domain.Orders.Order> LoadOrderForTransactionAsync(OpayoTransaction row)
 		{
-			var order = row.OrderId > 0 ? await orderService.GetOrderByIdAsync(row.OrderId) : null;
+			var order = row.OrderId > 0 ? await _orderService.GetOrderByIdAsync(row.OrderId) : null;
 
 			if (order == null && row.OrderGuid != Guid.Empty)
-				order = await orderService.GetOrderByGuidAsync(row.OrderGuid);
+				order = await _orderService.GetOrderByGuidAsync(row.OrderGuid);
 
 			return order;
 		}
@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 		/// </summary>
 		private async Task<Nop.Core.Domain.Directory.Currency> GetDefaultCurrencyAsync()
 		{
-			return await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
+			return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 		}
 
 		/// <summary>
@@ -165,9 +165,9 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 		private async Task<string> GetExistingTransactionMessageAsync(OpayoTransaction existing)
 		{
 			if (existing.Status == OpayoTransactionStatus.Failed || existing.Status == OpayoTransactionStatus.Abandoned || existing.Status == OpayoTransactionStatus.Aborted)
-				return await GetMessageAsync("Payment.MelveVo.OpayoPayment.Messages.PreviousAttemptUnsuccessful");
+				return await GetLocalizedAsync("Payment.MelveVo.OpayoPayment.Messages.PreviousAttemptUnsuccessful");
 
-			return await GetMessageAsync("Payment.MelveVo.OpayoPayment.Messages.TransactionAlreadyStarted");
+			return await GetLocalizedAsync("Payment.MelveVo.OpayoPayment.Messages.TransactionAlreadyStarted");
 		}
 
 		/// <summary>
@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 		/// </summary>
 		private async Task<string> GetStoreNameAsync(int storeId)
 		{
-			var store = await storeService.GetStoreByIdAsync(storeId);
+			var store = await _storeService.GetStoreByIdAsync(storeId);
 			return store?.Name ?? "";
 		}
 	}

@@ -21,8 +21,8 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     /// <returns>A task that represents the asynchronous operation</returns>
     protected async Task InsertLogAsync(string message)
     {
-        if (this.yb && this.yc != null)
-            await this.yc.LogMessageAsync(message);
+        if (this._showDebug && this._zendatraLogger != null)
+            await this._zendatraLogger.LogMessageAsync(message);
     }
 
     /// <summary>
@@ -36,9 +36,9 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     {
         row.Status = OpayoTransactionStatus.Aborted;
         row.NextCheckOnUtc = new DateTime?();
-        await this.xg.UpdateTransactionAsync(row);
+        await this._transactionService.UpdateTransactionAsync(row);
         result.NewPaymentStatus = PaymentStatus.Voided;
-        await this.SaveOrderNoteAsync(order, global::a.bnc("", 62146) + row.VendorTxCode + global::a.bnc("", 58357) + row.TransactionId + global::a.bnc("", 60120) + f(row.AmountMinor, row.Exponent, row.CurrencyCode) + global::a.bnc("", 59950) + g(row) + global::a.bnc("", 62581), false);
+        await this.SaveOrderNoteAsync(order, global::a.bnc("", 62146) + row.VendorTxCode + global::a.bnc("", 58357) + row.TransactionId + global::a.bnc("", 60120) + FormatAmount(row.AmountMinor, row.Exponent, row.CurrencyCode) + global::a.bnc("", 59950) + GetModeLabel(row) + global::a.bnc("", 62581), false);
     }
 
     /// <summary>
@@ -54,11 +54,11 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         row.Status = OpayoTransactionStatus.Paid;
         row.ReleasedAmountMinor = row.AmountMinor;
         row.NextCheckOnUtc = new DateTime?();
-        await this.xg.UpdateTransactionAsync(row);
+        await this._transactionService.UpdateTransactionAsync(row);
         result.NewPaymentStatus = PaymentStatus.Paid;
         result.CaptureTransactionId = row.TransactionId;
         result.CaptureTransactionResult = OpayoTextHelper.Cut((global::a.bnc("", 63158) + date).Trim(), 400);
-        await this.SaveOrderNoteAsync(order, global::a.bnc("", 59949) + row.VendorTxCode + global::a.bnc("", 61035) + row.TransactionId + global::a.bnc("", 63506) + f(row.AmountMinor, row.Exponent, row.CurrencyCode) + global::a.bnc("", 63449) + g(row) + global::a.bnc("", 60416), false);
+        await this.SaveOrderNoteAsync(order, global::a.bnc("", 59949) + row.VendorTxCode + global::a.bnc("", 61035) + row.TransactionId + global::a.bnc("", 63506) + FormatAmount(row.AmountMinor, row.Exponent, row.CurrencyCode) + global::a.bnc("", 63449) + GetModeLabel(row) + global::a.bnc("", 60416), false);
     }
 
     /// <summary>
@@ -68,12 +68,12 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     protected async Task<string> GetErrorMessageAsync(OpayoTextHelper.ErrorText error)
     {
         if (error == null)
-            return await this.d(global::a.bnc("", 62899));
-        string text1 = await this.d(error.ResourceKey);
+            return await this.GetLocalizedAsync(global::a.bnc("", 62899));
+        string text1 = await this.GetLocalizedAsync(error.ResourceKey);
         if (!string.IsNullOrEmpty(error.FieldResourceKey))
         {
             string str1 = text1;
-            string str2 = await this.d(error.FieldResourceKey);
+            string str2 = await this.GetLocalizedAsync(error.FieldResourceKey);
             text1 = string.Format(str1, (object)str2);
         }
         return text1;

@@ -160,7 +160,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         if (!storeLocation.EndsWith('/'))
             storeLocation += "";
 
-        return OpayoTextHelper.Cut(storeLocation + OpayoDefaults.ThreeDSNotifyPath + transaction.Token, OpayoDefaults.NotificationUrlMaxLength);
+        return OpayoTextHelper.Cut(storeLocation + OpayoDefaults.ThreeDSNotifyUrl + "?token=" + transaction.Token, OpayoDefaults.NotificationUrlMaxLength);
     }
 
     #endregion
@@ -232,7 +232,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         settings ??= await LoadSettingsAsync(processPaymentRequest.StoreId);
 
         var customer = await _customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
-        var primary = await GetPrimaryCurrencyAsync();
+        var primary = await GetDefaultCurrencyAsync();
 
         var currencyTmp = await _currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
         var authorized = currencyTmp != null && currencyTmp.Published;
@@ -245,10 +245,10 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
             ? customerCurrency.Rate / primary.Rate
             : decimal.One;
 
-        var charge = await CalculateChargeAsync(processPaymentRequest.OrderTotal, primary, customerCurrency, rate, settings);
+        var charge = await BuildChargeAsync(processPaymentRequest.OrderTotal, settings, customerCurrency, rate, primary);
 
         if (_showDebug)
-            await LogDebugAsync($"{processPaymentRequest.OrderGuid}{processPaymentRequest.OrderTotal}{customerCurrency?.CurrencyCode}{rate}{settings.PayInCustomerCurrency}{FormatAmount(charge.AmountMinor, charge.Exponent, charge.CurrencyCode)}");
+            await InsertLogAsync($"{processPaymentRequest.OrderGuid}{processPaymentRequest.OrderTotal}{customerCurrency?.CurrencyCode}{rate}{settings.PayInCustomerCurrency}{FormatAmount(charge.AmountMinor, charge.Exponent, charge.CurrencyCode)}");
 
         return charge;
     }
@@ -262,15 +262,15 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
 
         settings ??= await LoadSettingsAsync(order.StoreId);
 
-        var primary = await GetPrimaryCurrencyAsync();
+        var primary = await GetDefaultCurrencyAsync();
         var customerCurrency = string.IsNullOrWhiteSpace(order.CustomerCurrencyCode)
             ? null
             : await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
 
-        var charge = await CalculateChargeAsync(order.OrderTotal, primary, customerCurrency, order.CurrencyRate, settings);
+        var charge = await BuildChargeAsync(order.OrderTotal, settings, customerCurrency, order.CurrencyRate, primary);
 
         if (_showDebug)
-            await LogDebugAsync($"{order.Id}{order.OrderTotal}{order.CustomerCurrencyCode}{order.CurrencyRate}{settings.PayInCustomerCurrency}{FormatAmount(charge.AmountMinor, charge.Exponent, charge.CurrencyCode)}");
+            await InsertLogAsync($"{order.Id}{order.OrderTotal}{order.CustomerCurrencyCode}{order.CurrencyRate}{settings.PayInCustomerCurrency}{FormatAmount(charge.AmountMinor, charge.Exponent, charge.CurrencyCode)}");
 
         return charge;
     }
@@ -284,29 +284,29 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     /// </summary>
     public virtual async Task<string> GetBillingAddressWarningAsync(Address address)
     {
-        var format = await GetResourceStringAsync("");
+        var format = await GetLocalizedAsync("");
 
         if (address == null)
-            return string.Format(format, await GetResourceStringAsync(""));
+            return string.Format(format, await GetLocalizedAsync(""));
 
         var fields = new List<string>();
 
         if (string.IsNullOrWhiteSpace(address.Address1))
-            fields.Add(await GetResourceStringAsync(""));
+            fields.Add(await GetLocalizedAsync(""));
 
         if (string.IsNullOrWhiteSpace(address.City))
-            fields.Add(await GetResourceStringAsync(""));
+            fields.Add(await GetLocalizedAsync(""));
 
         var countryCode = (await _countryService.GetCountryByAddressAsync(address))?.TwoLetterIsoCode?.Trim().ToUpperInvariant();
         if (string.IsNullOrEmpty(countryCode))
         {
-            fields.Add(await GetResourceStringAsync(""));
+            fields.Add(await GetLocalizedAsync(""));
         }
         else if (countryCode == "")
         {
             var state = (await _stateProvinceService.GetStateProvinceByAddressAsync(address))?.Abbreviation?.Trim();
             if (state == null || state.Length != 2 || !state.All(char.IsAsciiLetter))
-                fields.Add(await GetResourceStringAsync(""));
+                fields.Add(await GetLocalizedAsync(""));
         }
 
         return fields.Any() ? string.Format(format, string.Join("", fields)) : null;
@@ -324,7 +324,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         var settings = await LoadSettingsAsync(storeId);
 
         if (!IsConfigured(settings))
-            return (null, null, await GetLocaleStringAsync(""));
+            return (null, null, await GetLocalizedAsync(""));
 
         var credentials = GetCredentials(settings, settings.UseSandbox);
 
@@ -336,12 +336,12 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         catch (OpayoApiException exc)
         {
             if (_showDebug)
-                await LogDebugAsync($"{storeId}{credentials.Mode}{exc.ToShortText()}");
+                await InsertLogAsync($"{storeId}{credentials.Mode}{exc.ToShortText()}");
 
             if (exc.IsTransport)
                 await _logger.WarningAsync($"{credentials.Mode}{exc.ToShortText()}");
 
-            return (null, null, await GetLocaleStringAsync(""));
+            return (null, null, await GetLocalizedAsync(""));
         }
     }
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LinqToDB;
+using LinqToDB.Async;
 
 namespace MelveVo.Plugin.Payments.OpayoPayment.Services
 {
@@ -223,6 +224,18 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 .UpdateAsync();
 
             return updated == 1;
+        }
+
+        public virtual async Task<int> GetNotificationCountAsync(int transactionId)
+        {
+            // A challenge completion that comes back moves the challenged row
+            // off ChallengePending (claimed as Completing, then its result).
+            var challengePending = 10;
+
+            return await _transactionRepository.Table
+                .CountAsync(t => t.Id == transactionId &&
+                    t.ChallengeIssuedOnUtc != null &&
+                    t.StatusId != challengePending);
         }
 
         #endregion
