@@ -199,10 +199,12 @@ public static class InstallLocaleResources
     }
 
     /// <summary>
-    /// Removes the locale resources whose names start with the prefix
+    /// Removes the plugin's locale resources and those whose names start with the prefix
     /// </summary>
     public static async Task UnInstallAsync(string prefix)
     {
-        await EngineContext.Current.Resolve<ILocalizationService>().DeleteLocaleResourcesAsync(prefix);
+        var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
+        await localizationService.DeleteLocaleResourcesAsync(GetResources().Keys.ToList());
+        await localizationService.DeleteLocaleResourcesAsync(prefix);
     }
 }

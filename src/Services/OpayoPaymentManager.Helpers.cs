@@ -40,11 +40,12 @@ public partial class OpayoPaymentManager
     private async Task ApplyRefundSettled(Order order, OpayoTransaction row, RefundPaymentResult result, decimal amount, bool partial, string date)
     {
         var amountMinor = OpayoMoney.ToMinorUnits(amount, row.Exponent);
+        var settings = await LoadSettingsAsync(row.StoreId);
         await _transactionService.InsertRefundAsync(new OpayoRefund
         {
             OrderId = order.Id,
             PaymentRowId = row.Id,
-            VendorTxCode = row.VendorTxCode,
+            VendorTxCode = OpayoReference.ForRefund(settings.VendorTxCodePrefix, string.IsNullOrWhiteSpace(order.CustomOrderNumber) ? order.Id.ToString(CultureInfo.InvariantCulture) : order.CustomOrderNumber),
             RefundTransactionId = row.TransactionId,
             CurrencyCode = row.CurrencyCode,
             AmountMinor = amountMinor,

@@ -18,6 +18,7 @@ using Nop.Core.Http;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Web.Framework.Extensions;
 using Nop.Web.Infrastructure;
@@ -107,6 +108,11 @@ public static class HostData
         var gbp = await InsertAsync(services, new Currency { Name = "British Pound", CurrencyCode = "GBP", Rate = 1M, DisplayLocale = "en-GB", Published = true });
         await InsertAsync(services, new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1.17M, DisplayLocale = "en-IE", Published = true });
         await services.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = gbp.Id });
+
+        await services.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.Plugins.Saved"] = "The plugin settings have been saved."
+        });
 
         var gb = await InsertAsync(services, new Country { Name = "United Kingdom", TwoLetterIsoCode = "GB" });
         var us = await InsertAsync(services, new Country { Name = "United States", TwoLetterIsoCode = "US" });

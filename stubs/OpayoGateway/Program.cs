@@ -87,7 +87,7 @@ app.MapPost("/api/v1/transactions", async (HttpRequest r) =>
     var b = await Gateway.BodyAsync(r);
     var pm = b["paymentMethod"]?["card"];
     string type = Gateway.S(b["transactionType"]), key = Gateway.S(pm?["merchantSessionKey"]), cid = Gateway.S(pm?["cardIdentifier"]),
-        code = Gateway.S(b["vendorTxCode"]), currency = Gateway.S(b["currency"]), notify = Gateway.S(b["strongCustomerAuthentication"]?["notificationUrl"]);
+        code = Gateway.S(b["vendorTxCode"]), currency = Gateway.S(b["currency"]), notify = Gateway.S(b["strongCustomerAuthentication"]?["notificationURL"]);
     var amount = Gateway.L(b["amount"]);
     var now = DateTime.UtcNow;
     lock (gw)
@@ -108,7 +108,7 @@ app.MapPost("/api/v1/transactions", async (HttpRequest r) =>
             return Gateway.Err(422, "1003", "The currency must be three letters", "currency");
         var challenge = string.Equals(card.Name, "CHALLENGE", StringComparison.OrdinalIgnoreCase) && Gateway.S(b["apply3DSecure"]) != "Disable";
         if (challenge && !Uri.TryCreate(notify, UriKind.Absolute, out _))
-            return Gateway.Err(422, "1003", "The notificationUrl is required", "strongCustomerAuthentication.notificationUrl");
+            return Gateway.Err(422, "1003", "The notificationURL is required", "strongCustomerAuthentication.notificationURL");
         m.Used = true;
         var tx = new Tx { Id = Gateway.NewId(), Type = type, Code = code, Amount = amount.Value, Currency = currency, Card = card, Notify = notify,
             Avs = Gateway.S(b["applyAvsCvcCheck"]) == "Disable" ? "NotChecked" : card.Cvc == "000" ? "AddressMatchOnly" : "AllMatched" };

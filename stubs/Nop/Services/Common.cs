@@ -190,6 +190,8 @@ namespace Nop.Services.Localization
         Task<string> GetResourceAsync(string resourceKey);
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
         Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+
+        Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
     }
 
     /// <summary>
@@ -244,6 +246,14 @@ namespace Nop.Services.Localization
         {
             await _resourceRepository.Table
                 .Where(r => (languageId == null || r.LanguageId == languageId) && r.ResourceName.StartsWith(resourceNamePrefix))
+                .DeleteAsync();
+            await _staticCacheManager.RemoveAsync(_resourcesCacheKey);
+        }
+
+        public async Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null)
+        {
+            await _resourceRepository.Table
+                .Where(r => (languageId == null || r.LanguageId == languageId) && resourceNames.Contains(r.ResourceName))
                 .DeleteAsync();
             await _staticCacheManager.RemoveAsync(_resourcesCacheKey);
         }
