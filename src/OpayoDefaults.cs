@@ -142,7 +142,7 @@ public static class OpayoDefaults
     #region Cache
 
     public static string RefundInProgressCacheKey => "MelveVo.Opayo.RefundInProgress.%s";
-    public static string SessionKeyThrottleCacheKey => "MelveVo.Opayo.SessionKeys.%s";
+    public static string SessionKeyThrottleCacheKey => "MelveVo.Opayo.SessionKeys.{0}";
 
     #endregion
 

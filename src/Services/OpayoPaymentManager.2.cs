@@ -335,6 +335,10 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         return result;
                     }
 
+                    //the host asks in the primary store currency; Opayo refunds in the currency of the charge
+                    if (string.Equals(row.CurrencyCode, order.CustomerCurrencyCode?.Trim(), StringComparison.OrdinalIgnoreCase))
+                        amount *= order.CurrencyRate;
+
                     try
                     {
                         OpayoInstructionResponse response = await _apiClient.CreateInstructionAsync(context.Credentials, row.TransactionId, OpayoApi.InstructionRefund, OpayoMoney.ToMinorUnits(amount, row.Exponent));

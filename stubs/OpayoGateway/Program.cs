@@ -178,7 +178,7 @@ app.MapPost("/api/v1/transactions/{id}/instructions", async (string id, HttpRequ
             "abort" when t.Released => ("1017", "A released transaction cannot be aborted"),
             "abort" when t.Type != "Deferred" || t.Aborted => ("1018", "Only an open Deferred transaction can be aborted"),
             "refund" when t.Captured == 0 => ("1018", "Nothing has been captured on this transaction"),
-            "refund" when amount > t.Captured - t.Refunded => ("1018", "The amount is over the amount left to refund"),
+            "refund" when amount > t.Captured - t.Refunded => ("1017", "The amount is over the amount left to refund"),
             _ => (null, null)
         };
         if (code != null)
