@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Extentions;
 public static class StringExtensions
 {
     /// <summary>
-    /// Converts text to HTML content, replacing br tags
+    /// Converts text to HTML content, replacing line breaks with br tags
     /// </summary>
     public static IHtmlContent ConvertToHtmlString(this string text)
     {
@@ -18,7 +18,7 @@ public static class StringExtensions
         }
         else
         {
-            text = text.Replace("<br />",  "\r\n");
+            text = text.Replace("\r\n", "<br />");
             return new HtmlString(text);
         }
     }

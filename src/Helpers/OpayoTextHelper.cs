@@ -128,7 +128,7 @@ public static class OpayoTextHelper
             m.Groups[1].Value + MaskValue(m.Groups[2].Value, 8) + m.Groups[3].Value);
 
         masked = ValueField.Replace(masked, m =>
-            m.Groups[1].Value + MaskValue(m.Groups[2].Value, 40) + m.Groups[3].Value);
+            m.Groups[1].Value + MaskValue(m.Groups[2].Value, 4) + m.Groups[3].Value);
 
         return masked;
     }
@@ -161,6 +161,7 @@ public static class OpayoTextHelper
         {
             "address1" => FieldAddress1,
             "city" => FieldCity,
+            "postalcode" => FieldPostalCode,
             "country" => FieldCountry,
             "state" => FieldState,
             _ => FieldMissing

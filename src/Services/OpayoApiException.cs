@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         public string ToShortText()
         {
             if (IsTransport)
-                return IsTimeout ? "Опаё не відповів вчасно. Спробуйте ще раз." : $"Помилка з’єднання з Опаё: {InnerException?.Message ?? Message}]";
+                return IsTimeout ? "Опаё не відповів вчасно. Спробуйте ще раз." : $"Помилка з’єднання з Опаё: {InnerException?.Message ?? Message}";
 
             var m = "Помилка Опаё: HTTP " + HttpStatus;
             if (!string.IsNullOrEmpty(Description)) m += $". {Description}";

@@ -184,6 +184,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             row.ErrorMessage = null;
 
             ClearChallengeData(row);
+            await _transactionService.UpdateTransactionAsync(row);
+            result.NewPaymentStatus = PaymentStatus.Paid;
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
@@ -203,6 +205,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             row.ErrorMessage = null;
 
             ClearChallengeData(row);
+            await _transactionService.UpdateTransactionAsync(row);
+            result.NewPaymentStatus = PaymentStatus.Voided;
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,

@@ -154,9 +154,14 @@ public class ConfigureTests(Shop shop)
         try
         {
             await shop.SessionKeyAsync();
+            var charge = await shop.ChargeAsync();
             var download = await shop.Client.GetAsync("/Admin/OpayoPaymentSettings/GetLogFile");
             Assert.Equal("text/plain", download.Content.Headers.ContentType?.MediaType);
-            Assert.Contains("SessionKey customer=", await download.Content.ReadAsStringAsync());
+            var log = await download.Content.ReadAsStringAsync();
+            Assert.Contains("SessionKey customer=", log);
+            //the gateway's bodies are logged with the card identifier masked
+            Assert.Contains("Opayo -> POST", log);
+            Assert.DoesNotContain(charge.CardIdentifier, log);
 
             Assert.Equal(HttpStatusCode.Redirect, (await shop.Client.GetAsync("/Admin/OpayoPaymentSettings/ClearLogFile")).StatusCode);
             Assert.Equal(HttpStatusCode.Redirect, (await shop.Client.GetAsync("/Admin/OpayoPaymentSettings/GetLogFile")).StatusCode);
