@@ -153,7 +153,6 @@ public class ConfigureTests(Shop shop)
         await shop.SettingsAsync(s => s.showDebugInfo = true);
         try
         {
-            await shop.SessionKeyAsync();
             var charge = await shop.ChargeAsync();
             var download = await shop.Client.GetAsync("/Admin/OpayoPaymentSettings/GetLogFile");
             Assert.Equal("text/plain", download.Content.Headers.ContentType?.MediaType);
