@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.OpayoPayment.Domain;
 using MelveVo.Plugin.Payments.OpayoPayment.Domain.Api;
 using MelveVo.Plugin.Payments.OpayoPayment.Helpers;
-using MelveVo.Plugin.Payments.OpayoPayment.Services.Api;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
