@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Components
             _opayoPaymentManager = opayoPaymentManager;
             _workContext = workContext;
         }
-        async Task<string> R(string key)
+        async Task<string> GetResourceAsync(string key)
         {
             return await _localizationService.GetResourceAsync($"{PREFIX}{key}");
         }
@@ -92,7 +92,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Components
                         VendorTxCode = row.VendorTxCode,
                         TransactionId = row.TransactionId,
                         TransactionType = row.TransactionType,
-                        Status = await R($"Statuses.{row.Status}"),
+                        Status = await GetResourceAsync($"Statuses.{row.Status}"),
                         OpayoStatus = OpayoTextHelper.StatusText(row),
                         Amount = amount,
                         Card = string.Join(", ", new[] {
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Components
                         PaymentVendorTxCode = codes.TryGetValue(refund.PaymentRowId, out string paymentVendorTxCode) ? paymentVendorTxCode : "",
                         CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(refund.CreatedOnUtc, System.DateTimeKind.Utc),
                         Amount = OpayoTextHelper.Amount(refund.AmountMinor, exponent, refund.CurrencyCode),
-                        Status = await R($"Refunds.{refund.Status}"),
+                        Status = await GetResourceAsync($"Refunds.{refund.Status}"),
                         StatusDetail = string.Join(", ", new[] {
                             refund.StatusCode,
                             refund.StatusDetail,

@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
     {
         #region Constants
 
-        private const string CLASS_NAME = "MelveVo.Plugin.Payments.OpayoPayment.";
+        private const string PLUGIN_PREFIX = "MelveVo.Plugin.Payments.OpayoPayment.";
 
         #endregion
 
@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
         private readonly ILogger _logger;
         private readonly TestDataPlugin _testDataPlugin;
         private readonly bool _showDebugInfo;
-        private readonly ZENDATRALogger _logMessages;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -95,7 +95,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
             _logger = logger;
             _testDataPlugin = vsn;
             _showDebugInfo = opayoPaymentSettings.showDebugInfo;
-            _logMessages = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
@@ -104,8 +104,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
 
         private async Task LogAsync(string message)
         {
-            if (_showDebugInfo && _logMessages is not null)
-                await _logMessages.LogMessageAsync(message);
+            if (_showDebugInfo && _zendatraLogger is not null)
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
         #endregion
@@ -281,7 +281,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
             if (!string.IsNullOrWhiteSpace(retryUrl))
             {
                 model.RetryUrl = retryUrl;
-                model.RetryText = await _localizationService.GetResourceAsync($"{CLASS_NAME}RetryPayment");
+                model.RetryText = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}RetryPayment");
             }
 
             model.Warnings.Add(warning);
@@ -304,7 +304,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
             return await ErrorPage(
                 message,
                 OrderDetailsUrl(order.Id),
-                await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails"),
+                await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails"),
                 retryUrl);
         }
 
@@ -313,7 +313,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
         /// </summary>
         /// <param name="order">The order</param>
         /// <returns>The redirect result</returns>
-        private IActionResult FindOrder(Order order)
+        private IActionResult RedirectToOrderDetails(Order order)
         {
             return RedirectToRoute("OrderDetails", new { orderId = order.Id });
         }
@@ -334,7 +334,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                 RefreshUrl = Url.RouteUrl(OpayoDefaults.ResultRoute, new { orderGuid = order.OrderGuid, attempt = attempt + 1 }, RequestScheme()),
                 Finished = attempt >= OpayoDefaults.PendingMaxAttempts,
                 BackUrl = OrderDetailsUrl(order.Id),
-                BackText = await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails")
+                BackText = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails")
             };
 
             return View(await ResolveViewPathHelper.GetViewPathAsync("Pending"), model);
@@ -368,13 +368,13 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                 return RedirectToRoute("OrderDetails", new { orderId = order.Id });
 
             if (IsPaidStatus(order.PaymentStatus))
-                return FindOrder(order);
+                return RedirectToOrderDetails(order);
 
             if (order.PaymentStatus != PaymentStatus.Pending || order.OrderStatus == OrderStatus.Cancelled)
             {
-                var message = Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderNotPayable"));
+                var message = Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderNotPayable"));
                 var orderUrl = OrderDetailsUrl(order.Id);
-                var returnText = await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails");
+                var returnText = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails");
 
                 return await ErrorPage(message, orderUrl, returnText, null);
             }
@@ -388,7 +388,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                 order = await _orderService.GetOrderByIdAsync(order.Id);
 
                 if (IsPaidStatus(order.PaymentStatus))
-                    return FindOrder(order);
+                    return RedirectToOrderDetails(order);
             }
 
             if (transactions.Any(r => r.Status == OpayoTransactionStatus.Completing))
@@ -411,7 +411,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
         {
             AntiCacheHeaders();
 
-            var general = await _localizationService.GetResourceAsync($"{CLASS_NAME}SessionKeyFailed");
+            var general = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}SessionKeyFailed");
 
             try
             {
@@ -447,7 +447,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                     if (_showDebugInfo)
                         await LogAsync($"SessionKey customer={customer.Id} refused (per customer limit)");
 
-                    var nonce = await _localizationService.GetResourceAsync($"{CLASS_NAME}InvalidPaymentNonce");
+                    var nonce = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}InvalidPaymentNonce");
                     return Json(new { success = false, message = nonce });
                 }
 
@@ -463,7 +463,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"{CLASS_NAME}SessionKey: {ex.Message}", ex);
+                await _logger.ErrorAsync($"{PLUGIN_PREFIX}SessionKey: {ex.Message}", ex);
                 return Json(new { success = false, message = general });
             }
         }
@@ -503,23 +503,23 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                 var pending = await LicenseMessageIfInvalidAsync();
 
                 if (!string.IsNullOrEmpty(pending))
-                    return await ErrorPage(pending, OrderDetailsUrl(order.Id), await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails"));
+                    return await ErrorPage(pending, OrderDetailsUrl(order.Id), await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails"));
 
                 var settings = await _opayoPaymentManager.LoadSettingsAsync(order.StoreId);
 
                 if (!_opayoPaymentManager.IsConfigured(settings))
-                    return await ErrorPage(Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}PayToBeConfigured")),
+                    return await ErrorPage(Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}PayToBeConfigured")),
                         OrderDetailsUrl(order.Id),
-                        await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails"));
+                        await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails"));
 
                 return await PayView(order, settings, null);
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"{CLASS_NAME}Pay: Order {order.Id} - {ex.Message}", ex);
-                var error = Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderPageUnavailable"));
+                await _logger.ErrorAsync($"{PLUGIN_PREFIX}Pay: Order {order.Id} - {ex.Message}", ex);
+                var error = Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderPageUnavailable"));
                 var orderUrl = OrderDetailsUrl(order.Id);
-                var returnText = await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails");
+                var returnText = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails");
 
                 return await ErrorPage(error, orderUrl, returnText, null);
             }
@@ -566,15 +566,15 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                 var pending = await LicenseMessageIfInvalidAsync();
 
                 if (!string.IsNullOrEmpty(pending))
-                    return await ErrorPage(pending, OrderDetailsUrl(order.Id), await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails"));
+                    return await ErrorPage(pending, OrderDetailsUrl(order.Id), await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails"));
 
                 if (!_opayoPaymentManager.IsConfigured(settings))
-                    return await ErrorPage(Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}PayToBeConfigured")),
+                    return await ErrorPage(Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}PayToBeConfigured")),
                         OrderDetailsUrl(order.Id),
-                        await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails"));
+                        await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails"));
 
                 if (!OpayoReference.IsIdentifier(opayoCardIdentifier) || !OpayoReference.IsIdentifier(opayoMerchantSessionKey))
-                    return await PayView(order, settings, Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}InvalidPaymentNonce")));
+                    return await PayView(order, settings, Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}InvalidPaymentNonce")));
 
                 var outcome = await _opayoPaymentManager.PayOrderAsync(order, new OpayoCardData
                 {
@@ -591,7 +591,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                     case OpayoOutcomeKind.Success:
                         order = await _orderService.GetOrderByIdAsync(order.Id);
                         if (IsPaidStatus(order.PaymentStatus))
-                            return FindOrder(order);
+                            return RedirectToOrderDetails(order);
 
                         return RedirectToRoute(OpayoDefaults.ResultRoute, new { orderGuid = order.OrderGuid });
 
@@ -599,20 +599,20 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                         if (outcome.Row is not null && HttpsUrl(outcome.Row.AcsUrl) && !string.IsNullOrEmpty(outcome.Row.CReq))
                             return await ChallengeView(outcome.Row);
 
-                        return await PayView(order, settings, Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}ChallengeFailed")));
+                        return await PayView(order, settings, Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}ChallengeFailed")));
 
                     default:
-                        var customerMessage = Encode(outcome.CustomerMessage ?? await _localizationService.GetResourceAsync($"{CLASS_NAME}PayProcessFailed"));
+                        var customerMessage = Encode(outcome.CustomerMessage ?? await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}PayProcessFailed"));
 
                         return await PayView(order, settings, customerMessage);
                 }
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"{CLASS_NAME}PayPost: Order {order.Id} - {ex.Message}", ex);
-                var error = Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}PayProcessFailed"));
+                await _logger.ErrorAsync($"{PLUGIN_PREFIX}PayPost: Order {order.Id} - {ex.Message}", ex);
+                var error = Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}PayProcessFailed"));
                 var orderUrl = OrderDetailsUrl(order.Id);
-                var returnText = await _localizationService.GetResourceAsync($"{CLASS_NAME}OrderDetails");
+                var returnText = await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}OrderDetails");
                 return await ErrorPage(error, orderUrl, returnText);
             }
         }
@@ -711,7 +711,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"{CLASS_NAME}ThreeDSNotify: token={OpayoTextHelper.Mask(token)} - {ex.Message}", ex);
+                await _logger.ErrorAsync($"{PLUGIN_PREFIX}ThreeDSNotify: token={OpayoTextHelper.Mask(token)} - {ex.Message}", ex);
 
                 if (row is null)
                     row = await _transactionService.GetTransactionByTokenAsync(token);
@@ -752,7 +752,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
             try
             {
                 if (IsPaidStatus(order.PaymentStatus))
-                    return FindOrder(order);
+                    return RedirectToOrderDetails(order);
 
                 var transactions = await _opayoPaymentManager.GetOrderTransactionsAsync(order);
                 var newest = transactions.FirstOrDefault();
@@ -768,7 +768,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                     order = await _orderService.GetOrderByIdAsync(order.Id);
 
                     if (IsPaidStatus(order.PaymentStatus))
-                        return FindOrder(order);
+                        return RedirectToOrderDetails(order);
                 }
 
                 if (newest.Status == OpayoTransactionStatus.Completing
@@ -780,7 +780,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                     order = await _orderService.GetOrderByIdAsync(order.Id);
 
                     if (IsPaidStatus(order.PaymentStatus))
-                        return FindOrder(order);
+                        return RedirectToOrderDetails(order);
                 }
 
                 if (_showDebugInfo)
@@ -797,17 +797,17 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
 
                     case OpayoTransactionStatus.ChallengePending:
                     case OpayoTransactionStatus.Abandoned:
-                        return await OrderError(order, Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}ReturnedTooLate")));
+                        return await OrderError(order, Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}ReturnedTooLate")));
 
                     case OpayoTransactionStatus.Aborted:
-                        return await OrderError(order, Encode(await _localizationService.GetResourceAsync($"{CLASS_NAME}NotCompleted")));
+                        return await OrderError(order, Encode(await _localizationService.GetResourceAsync($"{PLUGIN_PREFIX}NotCompleted")));
                 }
 
                 return await PendingPage(order, attempt);
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"{CLASS_NAME}Result: Order {order.Id} - {ex.Message}", ex);
+                await _logger.ErrorAsync($"{PLUGIN_PREFIX}Result: Order {order.Id} - {ex.Message}", ex);
 
                 return await PendingPage(order, attempt);
             }
@@ -880,8 +880,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
 
                 DropIn = await OpayoDropInHelper.BuildAsync(_localizationService, Url, settings,
                     _opayoPaymentManager.GetCredentials(settings, settings.UseSandbox),
-                    $"{CLASS_NAME}CardDetails",
-                    $"{CLASS_NAME}PriceFormattingFailed",
+                    $"{PLUGIN_PREFIX}CardDetails",
+                    $"{PLUGIN_PREFIX}PriceFormattingFailed",
                     order.OrderGuid),
 
                 DropInViewPath = await ResolveViewPathHelper.GetViewPathAsync("DropIn")

@@ -45,7 +45,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
     private readonly CurrencySettings _currencySettings;
     private readonly bool _debugMode;
     private readonly TestDataPlugin _testDataPlugin;
-    private readonly ZENDATRALogger _logZENDATRA;
+    private readonly ZENDATRALogger _zendatraLogger;
     
     public OpayoPaymentSettingsController(
         IOpayoPaymentManager opayoPaymentManager,
@@ -76,7 +76,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
         _currencySettings = currencySettings;
         _debugMode = opayoPaymentSettings.showDebugInfo;
         _testDataPlugin = testDataPlugin;
-        _logZENDATRA = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
     
     #endregion
@@ -86,13 +86,13 @@ public class OpayoPaymentSettingsController : BaseAdminController
     private async Task LogDebugAsync(string message)
     {
         if (_debugMode)
-            await _logZENDATRA.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
     }
     
     /// <summary>
     /// Reads a localized resource of the plugin by its key.
     /// </summary>
-    private async Task<string> T0(string key)
+    private async Task<string> GetResourceAsync(string key)
     {
         return await _localizationService.GetResourceAsync(LOCALE_PREFIX + key);
     }
@@ -107,15 +107,15 @@ public class OpayoPaymentSettingsController : BaseAdminController
         string message = await _testDataPlugin.GetMessageAboutLicenceAsync();
 
         if (!string.IsNullOrEmpty(message))
-            ErrorNotific(message);
+            ErrorNotification(message);
     }
 
-    private void ErrorNotific(string message, bool encode = true)
+    private void ErrorNotification(string message, bool encode = true)
     {
         _notificationService.ErrorNotification(message, encode);
     }
 
-    private void ErrorNotificWa(string message, bool encode = true)
+    private void WarningNotification(string message, bool encode = true)
     {
         _notificationService.WarningNotification(message, encode);
     }
@@ -162,7 +162,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
             items.Add(new SelectListItem
             {
                 Value = itemId.ToString(),
-                Text = await T0($"{resourceGroup}.{type}"),
+                Text = await GetResourceAsync($"{resourceGroup}.{type}"),
                 Selected = itemId == selected
             });
         }
@@ -198,11 +198,11 @@ public class OpayoPaymentSettingsController : BaseAdminController
         
         if (settings.UseSandbox)
             model.Warnings.Add(
-                await T0("NotificationSandboxWarning"));
+                await GetResourceAsync("NotificationSandboxWarning"));
         
         if (!_opayoPaymentManager.GetCredentials(settings, isTest: false).IsComplete)
             model.Warnings.Add(
-                await T0("NotificationProductionCredentialsWarning"));
+                await GetResourceAsync("NotificationProductionCredentialsWarning"));
         
         PaymentSettings paymentSettings =
             await _settingService.LoadSettingAsync<PaymentSettings>(storeScope);
@@ -210,15 +210,15 @@ public class OpayoPaymentSettingsController : BaseAdminController
         if (!paymentSettings.ActivePaymentMethodSystemNames.Contains(PluginLog.SystemName,
             StringComparer.OrdinalIgnoreCase))
             model.Warnings.Add(
-                await T0("NotificationInactivePluginWarning"));
+                await GetResourceAsync("NotificationInactivePluginWarning"));
         
         if (!paymentSettings.AllowRePostingPayments)
             model.Warnings.Add(
-                await T0("NotificationReorderingWarning"));
+                await GetResourceAsync("NotificationReorderingWarning"));
         
         if (paymentSettings.SkipPaymentInfoStepForRedirectionPaymentMethods)
             model.Warnings.Add(
-                await T0("NotificationSkipPaymentInfoStepWarning"));
+                await GetResourceAsync("NotificationSkipPaymentInfoStepWarning"));
 
         Currency primaryCurrency =
             await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
@@ -226,7 +226,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
         if (primaryCurrency != null &&
             !OpayoCurrencyHelper.IsAccepted(primaryCurrency.CurrencyCode, settings.AcceptedCurrencies))
             model.Warnings.Add(
-                string.Format(await T0("NotificationPrimaryCurrencyWarning"), primaryCurrency.CurrencyCode));
+                string.Format(await GetResourceAsync("NotificationPrimaryCurrencyWarning"), primaryCurrency.CurrencyCode));
     }
     #endregion
     
@@ -373,7 +373,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
         if (_testDataPlugin.HasErrors())
         {
             foreach (string errorMessage in _testDataPlugin.GetErrors())
-                ErrorNotific(errorMessage);
+                ErrorNotification(errorMessage);
         }
 
         await LogLicenceMessage();
@@ -396,7 +396,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
 
         int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         OpayoPaymentSettings settings = await _settingService.LoadSettingAsync<OpayoPaymentSettings>(storeScope);
-        OpayoPaymentSettings testSettings = await _settingService.LoadSettingAsync<OpayoPaymentSettings>(0);
+        OpayoPaymentSettings globalSettings = await _settingService.LoadSettingAsync<OpayoPaymentSettings>(0);
 
         settings.UseSandbox = model.UseSandbox;
         settings.TestVendorName = OpayoTextHelper.Cut((model.TestVendorName ?? "").Trim(),
@@ -412,23 +412,23 @@ public class OpayoPaymentSettingsController : BaseAdminController
         if (testUrl != null)
             settings.TestBaseUrl = testUrl;
         else
-            ErrorNotificWa(
-                string.Format(await T0("InvalidUrlNotification"), await T0("OpayoTestBaseUrlName")));
+            WarningNotification(
+                string.Format(await GetResourceAsync("InvalidUrlNotification"), await GetResourceAsync("OpayoTestBaseUrlName")));
         
         string liveUrl = GetHttpsUrl(model.LiveBaseUrl, trimTrailingSlash: true);
         if (liveUrl != null)
             settings.LiveBaseUrl = liveUrl;
         else
-            ErrorNotificWa(string.Format(
-                await T0("InvalidUrlNotification"), await T0("OpayoLiveBaseUrlName")));
+            WarningNotification(string.Format(
+                await GetResourceAsync("InvalidUrlNotification"), await GetResourceAsync("OpayoLiveBaseUrlName")));
 
         // The drop-in script URL keeps its trailing slashes.
         string dropInScriptUrl = GetHttpsUrl(model.DropInScriptUrl, trimTrailingSlash: false);
         if (dropInScriptUrl != null)
             settings.DropInScriptUrl = dropInScriptUrl;
         else
-            ErrorNotificWa(string.Format(
-                await T0("InvalidUrlNotification"), await T0("OpayoDropInScriptUrlName")));
+            WarningNotification(string.Format(
+                await GetResourceAsync("InvalidUrlNotification"), await GetResourceAsync("OpayoDropInScriptUrlName")));
 
         settings.DropInScriptIntegrity = (model.DropInScriptIntegrity ?? "").Trim();
 
@@ -449,7 +449,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
         if (OpayoReference.IsValidPrefix(prefix))
             settings.VendorTxCodePrefix = prefix;
         else
-            ErrorNotificWa(await T0("InvalidVendorTxCodePrefixNotification"));
+            WarningNotification(await GetResourceAsync("InvalidVendorTxCodePrefixNotification"));
 
         settings.PayInCustomerCurrency = model.PayInCustomerCurrency;
         settings.AcceptedCurrencies =
@@ -459,12 +459,12 @@ public class OpayoPaymentSettingsController : BaseAdminController
 
         settings.AdditionalFeePercentage = model.AdditionalFeePercentage;
 
-        testSettings.showDebugInfo = model.showDebugInfo;
+        globalSettings.showDebugInfo = model.showDebugInfo;
 
-        testSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
+        globalSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
 
-        await _settingService.SaveSettingAsync(testSettings, x => x.showDebugInfo, 0, false);
-        await _settingService.SaveSettingAsync(testSettings, x => x.SerialNumber, 0, false);
+        await _settingService.SaveSettingAsync(globalSettings, x => x.showDebugInfo, 0, false);
+        await _settingService.SaveSettingAsync(globalSettings, x => x.SerialNumber, 0, false);
 
         await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.UseSandbox,
             model.UseSandbox_OverrideForStore, storeScope, false);
@@ -521,7 +521,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
         await _testDataPlugin.RefreshRegisterAsync();
 
         if (_debugMode || model.showDebugInfo)
-            await _logZENDATRA.LogMessageAsync(
+            await _zendatraLogger.LogMessageAsync(
                 $"Log settings (store {storeScope}):\r\n" +
                 $"UseSandbox: {settings.UseSandbox}\r\n" +
                 $"TestVendorName: {settings.TestVendorName}\r\n" +
@@ -581,7 +581,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
             if (success)
                 SuccessNotification(message);
             else
-                ErrorNotific(message);
+                ErrorNotification(message);
 
             if (_debugMode)
                 await LogDebugAsync(
@@ -590,7 +590,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
         catch (Exception exc)
         {
             await _logger.ErrorAsync("Opayo - Test connection error: " + exc.Message, exc);
-            ErrorNotific(string.Format(await T0("TestConnectionErrorNotification"),
+            ErrorNotification(string.Format(await GetResourceAsync("TestConnectionErrorNotification"),
                 credentials.Mode, exc.Message));
         }
 
@@ -624,12 +624,12 @@ public class OpayoPaymentSettingsController : BaseAdminController
             if (success)
                 SuccessNotification(text);
             else
-                ErrorNotific(text);
+                ErrorNotification(text);
         }
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"Opayo - Refresh order #{id} error: {exc.Message}", exc);
-            ErrorNotific(string.Format(await T0("RefreshAction.ErrorNotification"), exc.Message));
+            ErrorNotification(string.Format(await GetResourceAsync("RefreshAction.ErrorNotification"), exc.Message));
         }
 
         return RedirectToAction("Edit", "Order", new { area = "admin", id });
@@ -638,7 +638,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
     public IActionResult ClearLogFile()
     {
-        _logZENDATRA.ClearLogFile();
+        _zendatraLogger.ClearLogFile();
 
         return RedirectToConfigure();
     }
@@ -646,10 +646,10 @@ public class OpayoPaymentSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
     public async Task<IActionResult> GetLogFile()
     {
-        byte[] data = await _logZENDATRA.ReadAllBytesAsync();
+        byte[] data = await _zendatraLogger.ReadAllBytesAsync();
 
         if (data != null)
-            return File(data, "text/plain", Path.GetFileName(_logZENDATRA.GetLogFilePath()));
+            return File(data, "text/plain", Path.GetFileName(_zendatraLogger.GetLogFilePath()));
 
         return RedirectToConfigure();
     }
@@ -664,7 +664,7 @@ public class OpayoPaymentSettingsController : BaseAdminController
             if (_testDataPlugin.HasErrors())
             {
                 foreach (string errorMessage in _testDataPlugin.GetErrors())
-                    ErrorNotific(errorMessage);
+                    ErrorNotification(errorMessage);
             }
         }
         else

@@ -27,7 +27,7 @@ public class OpayoApiClient : IOpayoApiClient
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger _logger;
     private readonly bool _debugLog;
-    private readonly ZENDATRALogger logger;
+    private readonly ZENDATRALogger _zendatraLogger;
     public OpayoApiClient(IHttpClientFactory httpClientFactory,
                                 ILogger logger,
                                 OpayoPaymentSettings opayoPaymentSettings,
@@ -36,13 +36,13 @@ public class OpayoApiClient : IOpayoApiClient
         _httpClientFactory = httpClientFactory;
         _logger = logger;
         _debugLog = opayoPaymentSettings.showDebugInfo;
-        this.logger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     private async Task DebugAsync(string message)
     {
-        if (_debugLog && logger is not null)
-            await logger.LogMessageAsync(message);
+        if (_debugLog && _zendatraLogger is not null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     private static void EnsureComplete(OpayoCredentials credentials)

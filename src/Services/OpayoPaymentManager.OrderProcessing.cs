@@ -98,11 +98,11 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                     $"Opayo order #{order.Id}, transaction {row.VendorTxCode} processed. DB status: {row.Status}, order payment status: {order.PaymentStatus}");
         }
 
-        private async Task<OpayoTransactionResponse> GetTransactionSafeAsync((OpayoTransaction Transaction, OpayoCredentials State) context)
+        private async Task<OpayoTransactionResponse> GetTransactionSafeAsync((OpayoTransaction Transaction, OpayoCredentials Credentials) context)
         {
             try
             {
-                return await _apiClient.GetTransactionAsync(context.State, context.Transaction.TransactionId);
+                return await _apiClient.GetTransactionAsync(context.Credentials, context.Transaction.TransactionId);
             }
             catch (OpayoApiException ex)
             {
