@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace MelveVo.Plugin.Payments.OpayoPayment;
 
 /// <summary>
@@ -23,7 +21,7 @@ public static class OpayoDefaults
     public static string ThreeDSChallengePath => "/api/v1/3ds-complete-challenge";
     public static string InstructionsPath => "/api/v1/transactions/{0}/instructions";
 
-    public static string UserAgent => "MelveVo-OpayoNop/" + decimal.One.ToString("0.0", CultureInfo.InvariantCulture);
+    public static string UserAgent => "MelveVo-OpayoNop/1.0";
 
     public static string ConfigurationRoute => "Admin/OpayoPaymentSettings/Configure";
     public static string PluginShortName => "Opayo";

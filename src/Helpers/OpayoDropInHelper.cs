@@ -98,7 +98,7 @@ public static class OpayoDropInHelper
                 //so </script> cannot break out of the inline block
                 StringEscapeHandling = StringEscapeHandling.EscapeHtml
             }),
-            PluginScriptUrl = url.Content(OpayoDefaults.ScriptPath) + "?v=" + 100.ToString()
+            PluginScriptUrl = url.Content(OpayoDefaults.ScriptPath) + "?v=100"
         };
     }
 }

@@ -25,33 +25,31 @@ public class ResolveViewPathHelper
     {
         var currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
 
-        var _staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
+        var staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
 
-        var cachekey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
+        var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
 
-        var result = await _staticCacheManager.GetAsync(cachekey, () =>
+        return await staticCacheManager.GetAsync(cacheKey, () =>
         {
-            var _nopFileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
 
             //find theme file
             var fileName = "~/Themes/" + currentThemeName + "/Views/" + file;
 
-            if (!_nopFileProvider.FileExists(_nopFileProvider.MapPath(fileName)))
+            if (!fileProvider.FileExists(fileProvider.MapPath(fileName)))
             {
                 fileName = "~/Views/" + file;
 
-                if (!_nopFileProvider.FileExists(_nopFileProvider.MapPath(fileName)))
+                if (!fileProvider.FileExists(fileProvider.MapPath(fileName)))
                 {
                     fileName = PluginLog.Folder + "/Themes/" + currentThemeName + "/Views/" + file;
 
-                    if (!_nopFileProvider.FileExists(_nopFileProvider.MapPath(fileName)))
+                    if (!fileProvider.FileExists(fileProvider.MapPath(fileName)))
                         fileName = PluginLog.Folder + "/Views/" + file;
                 }
             }
 
             return fileName;
         });
-
-        return result;
     }
 }

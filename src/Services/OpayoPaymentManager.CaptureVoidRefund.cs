@@ -387,10 +387,8 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         /// </summary>
         private static bool HasInstruction(OpayoTransactionResponse response, string instructionType)
         {
-            string type = instructionType;
-
             return response?.Instructions != null &&
-                response.Instructions.Any(i => string.Equals(i.InstructionType, type, StringComparison.OrdinalIgnoreCase));
+                response.Instructions.Any(i => string.Equals(i.InstructionType, instructionType, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -399,9 +397,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         /// </summary>
         private static string GetInstructionDate(OpayoTransactionResponse response, string instructionType)
         {
-            string type = instructionType;
-
-            return response?.Instructions?.FirstOrDefault(i => string.Equals(i.InstructionType, type, StringComparison.OrdinalIgnoreCase))?.Date;
+            return response?.Instructions?.FirstOrDefault(i => string.Equals(i.InstructionType, instructionType, StringComparison.OrdinalIgnoreCase))?.Date;
         }
 
         /// <summary>

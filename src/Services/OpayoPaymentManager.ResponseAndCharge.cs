@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                         };
                     }
                 }
-                else if (OpayoPaymentManager.IsLinkSafe(response.AcsUrl) && !string.IsNullOrWhiteSpace(response.CReq))
+                else if (IsLinkSafe(response.AcsUrl) && !string.IsNullOrWhiteSpace(response.CReq))
                 {
                     // Issue challenge params.
                     row.Status = OpayoTransactionStatus.ChallengePending;
@@ -100,7 +100,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 {
                     row.Status = OpayoTransactionStatus.Failed;
                     row.StatusDetail = OpayoTextHelper.Cut("Challenge data missing. " + row.StatusDetail, 500);
-                    OpayoPaymentManager.ClearChallengeData(row);
+                    ClearChallengeData(row);
                     row.NextCheckOnUtc = null;
                     await _logger.ErrorAsync($"{OpayoDefaults.PluginShortName}: challenge without ACSURL/CReq (VendorTxCode {row.VendorTxCode}); failed for safety.");
                     var challengeMessage = await GetLocalizedAsync(LocalResourceKeys.PaymentFailed);
@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
                 if (!isDeferred)
                     row.ReleasedAmountMinor = row.AmountMinor;
 
-                OpayoPaymentManager.ClearChallengeData(row);
+                ClearChallengeData(row);
                 row.NextCheckOnUtc = row.OrderId == 0 ? now.AddMinutes(OpayoDefaults.OrphanPaymentMinutes) : null;
 
                 outcome = new OpayoProcessOutcome
@@ -126,7 +126,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             else
             {
                 row.Status = OpayoTransactionStatus.Failed;
-                OpayoPaymentManager.ClearChallengeData(row);
+                ClearChallengeData(row);
                 row.NextCheckOnUtc = null;
                 string message;
 

@@ -35,7 +35,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
       Order order)
     {
         row.Status = OpayoTransactionStatus.Aborted;
-        row.NextCheckOnUtc = new DateTime?();
+        row.NextCheckOnUtc = null;
         await this._transactionService.UpdateTransactionAsync(row);
         result.NewPaymentStatus = PaymentStatus.Voided;
         await this.SaveOrderNoteAsync(order, global::a.bnc("", 62146) + row.VendorTxCode + global::a.bnc("", 58357) + row.TransactionId + global::a.bnc("", 60120) + FormatAmount(row.AmountMinor, row.Exponent, row.CurrencyCode) + global::a.bnc("", 59950) + GetModeLabel(row) + global::a.bnc("", 62581), false);
@@ -53,7 +53,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     {
         row.Status = OpayoTransactionStatus.Paid;
         row.ReleasedAmountMinor = row.AmountMinor;
-        row.NextCheckOnUtc = new DateTime?();
+        row.NextCheckOnUtc = null;
         await this._transactionService.UpdateTransactionAsync(row);
         result.NewPaymentStatus = PaymentStatus.Paid;
         result.CaptureTransactionId = row.TransactionId;
@@ -69,14 +69,10 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     {
         if (error == null)
             return await this.GetLocalizedAsync(global::a.bnc("", 62899));
-        string text1 = await this.GetLocalizedAsync(error.ResourceKey);
+        string text = await this.GetLocalizedAsync(error.ResourceKey);
         if (!string.IsNullOrEmpty(error.FieldResourceKey))
-        {
-            string str1 = text1;
-            string str2 = await this.GetLocalizedAsync(error.FieldResourceKey);
-            text1 = string.Format(str1, (object)str2);
-        }
-        return text1;
+            text = string.Format(text, await this.GetLocalizedAsync(error.FieldResourceKey));
+        return text;
     }
 
     #endregion

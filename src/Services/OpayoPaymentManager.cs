@@ -234,12 +234,12 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
         var customer = await _customerService.GetCustomerByIdAsync(processPaymentRequest.CustomerId);
         var primary = await GetDefaultCurrencyAsync();
 
-        var currencyTmp = await _currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
-        var authorized = currencyTmp != null && currencyTmp.Published;
+        var chosenCurrency = await _currencyService.GetCurrencyByIdAsync(customer?.CurrencyId ?? 0);
+        var authorized = chosenCurrency != null && chosenCurrency.Published;
         if (authorized)
-            authorized = await _storeMappingService.AuthorizeAsync(currencyTmp);
+            authorized = await _storeMappingService.AuthorizeAsync(chosenCurrency);
 
-        var customerCurrency = authorized ? currencyTmp : await _workContext.GetWorkingCurrencyAsync();
+        var customerCurrency = authorized ? chosenCurrency : await _workContext.GetWorkingCurrencyAsync();
 
         var rate = customerCurrency != null && primary != null && primary.Rate != decimal.Zero
             ? customerCurrency.Rate / primary.Rate

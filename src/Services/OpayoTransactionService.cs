@@ -178,21 +178,14 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
             DateTime nowUtc,
             int maxCount)
         {
-            var challengePending = 10;
-            var completing = 15;
-            var unknown = 70;
-
-            var authorized = 20;
-            var paid = 30;
-
             var query = _transactionRepository.Table.Where(t =>
                 t.NextCheckOnUtc != null &&
                 t.NextCheckOnUtc <= nowUtc &&
-                (t.StatusId == challengePending ||
-                 t.StatusId == completing ||
-                 t.StatusId == unknown ||
-                 t.StatusId == authorized ||
-                 t.StatusId == paid))
+                (t.StatusId == (int)OpayoTransactionStatus.ChallengePending ||
+                 t.StatusId == (int)OpayoTransactionStatus.Completing ||
+                 t.StatusId == (int)OpayoTransactionStatus.Unknown ||
+                 t.StatusId == (int)OpayoTransactionStatus.Authorized ||
+                 t.StatusId == (int)OpayoTransactionStatus.Paid))
                 .OrderBy(t => t.NextCheckOnUtc)
                 .ThenBy(t => t.Id);
 
@@ -230,12 +223,10 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Services
         {
             // A challenge completion that comes back moves the challenged row
             // off ChallengePending (claimed as Completing, then its result).
-            var challengePending = 10;
-
             return await _transactionRepository.Table
                 .CountAsync(t => t.Id == transactionId &&
                     t.ChallengeIssuedOnUtc != null &&
-                    t.StatusId != challengePending);
+                    t.StatusId != (int)OpayoTransactionStatus.ChallengePending);
         }
 
         #endregion
