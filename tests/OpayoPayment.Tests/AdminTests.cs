@@ -16,7 +16,7 @@ using Xunit;
 
 namespace OpayoPayment.Tests;
 
-/// <summary>Job 1 on a host of its own: install (at start-up), update, uninstall</summary>
+/// <summary>Install (at start-up), update, uninstall, on a host of its own</summary>
 public class LifecycleTests
 {
     private static async Task<long> PluginTablesAsync(Shop shop)
@@ -84,7 +84,7 @@ public class LifecycleTests
     }
 }
 
-/// <summary>Jobs 2 to 6: the configure page, save, test connection, debug log, licence</summary>
+/// <summary>The configure page, save, test connection, debug log, licence</summary>
 [Collection(nameof(Shop))]
 public class ConfigureTests(Shop shop)
 {

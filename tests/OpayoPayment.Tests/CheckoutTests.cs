@@ -14,7 +14,7 @@ using Xunit;
 
 namespace OpayoPayment.Tests;
 
-/// <summary>Jobs 7 to 11: the checkout's method list, payment form, form check, charge and order placement</summary>
+/// <summary>The checkout's method list, payment form, form check, charge and order placement</summary>
 [Collection(nameof(Shop))]
 public class CheckoutTests(Shop shop)
 {

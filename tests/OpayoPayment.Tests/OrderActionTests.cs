@@ -12,7 +12,7 @@ using Xunit;
 
 namespace OpayoPayment.Tests;
 
-/// <summary>Jobs 15 to 20: capture, void, refund, the admin order panel, reconciliation, recurring payments</summary>
+/// <summary>Capture, void, refund, the admin order panel, reconciliation, recurring payments</summary>
 [Collection(nameof(Shop))]
 public class OrderActionTests(Shop shop)
 {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace OpayoPayment.Tests;
 
-/// <summary>Jobs 12 to 14: the 3-D Secure challenge, the result page and the pay page</summary>
+/// <summary>The 3-D Secure challenge, the result page and the pay page</summary>
 [Collection(nameof(Shop))]
 public class ThreeDSecureTests(Shop shop)
 {
