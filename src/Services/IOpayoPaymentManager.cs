@@ -67,8 +67,8 @@ public partial interface IOpayoPaymentManager
     /// Creates an Opayo session key (Transactions POST /merchant-session-keys)
     /// </summary>
     /// <param name="storeId">Store identifier</param>
-    /// <returns>Result with merchant session key, base URL and error</returns>
-    Task<(string merchantSessionKey, string baseUrl, string errorMessage)> CreateSessionKeyAsync(int storeId);
+    /// <returns>Result with merchant session key, its expiry and error</returns>
+    Task<(string merchantSessionKey, string expiry, string errorMessage)> CreateSessionKeyAsync(int storeId);
 
     /// <summary>
     /// Checks the account credentials (Vendor Name plus Integration Key/Password) for the environment
@@ -154,8 +154,8 @@ public partial interface IOpayoPaymentManager
     /// Refreshes the Opayo state for the transactions of an order
     /// </summary>
     /// <param name="order">Order</param>
-    /// <returns>Whether anything was refreshed, and the messages</returns>
-    Task<(bool changed, IList<string> messages)> RefreshOrderAsync(Order order);
+    /// <returns>Whether every refresh succeeded, and the messages</returns>
+    Task<(bool success, IList<string> messages)> RefreshOrderAsync(Order order);
 
     /// <summary>
     /// Reconciles unconfirmed transactions against Opayo

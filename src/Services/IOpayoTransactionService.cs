@@ -29,9 +29,9 @@ public partial interface IOpayoTransactionService
     Task<OpayoTransaction> GetTransactionByIdAsync(int id);
 
     /// <summary>
-    /// Gets a transaction by its Opayo transaction id
+    /// Gets a transaction by its 3-D Secure notification token
     /// </summary>
-    /// <param name="token">Opayo transaction id</param>
+    /// <param name="token">Notification token</param>
     /// <returns>Transaction</returns>
     Task<OpayoTransaction> GetTransactionByTokenAsync(string token);
 

@@ -94,7 +94,7 @@ public partial class OpayoPaymentManager : IOpayoPaymentManager
     /// <summary>
     /// <inheritdoc cref="IOpayoPaymentManager.RefreshOrderAsync(Order)"/>
     /// </summary>
-    public virtual async Task<(bool changed, IList<string> messages)> RefreshOrderAsync(
+    public virtual async Task<(bool success, IList<string> messages)> RefreshOrderAsync(
         Order order)
     {
         ArgumentNullException.ThrowIfNull(order, nameof(order));
