@@ -365,7 +365,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
         private async Task<IActionResult> CheckOrderAsync(Order order)
         {
             if (!string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
-                return RedirectToRoute("OrderDetails", new { orderId = order.Id });
+                return RedirectToOrderDetails(order);
 
             if (IsPaidStatus(order.PaymentStatus))
                 return RedirectToOrderDetails(order);
@@ -790,7 +790,7 @@ namespace MelveVo.Plugin.Payments.OpayoPayment.Controllers
                 {
                     case OpayoTransactionStatus.Authorized:
                     case OpayoTransactionStatus.Paid:
-                        return RedirectToRoute("OrderDetails", new { orderId = order.Id });
+                        return RedirectToOrderDetails(order);
 
                     case OpayoTransactionStatus.Failed:
                         return await OrderError(order, Encode(await _opayoPaymentManager.GetCustomerMessageAsync(newest)));
